@@ -1,0 +1,7 @@
+namespace MiveRel.vCenterPlugin.Common.Appliance
+{
+    internal static class ApplianceScripts
+    {
+        public const string GetManagementInterfaceConfiguration = "get_mgmt_ip";
+    }
+}

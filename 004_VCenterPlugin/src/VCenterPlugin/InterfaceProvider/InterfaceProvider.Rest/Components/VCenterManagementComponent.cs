@@ -1,0 +1,29 @@
+using LanroLia.Common;
+using LanroLia.Common.ComponentModel;
+using LanroLia.Common.Data.Model.Platform;
+using LanroLia.Common.Data.Model.Mapper;
+using LanroLia.Common.InterfaceProvider.Rest.Components;
+using LanroLia.Common.Services;
+using LanroLia.Common.DTO;
+
+using MiveRel.vCenterPlugin.Common.Exceptions;
+
+
+namespace LanroLia.Platform.InterfaceProvider.vCenter.Components
+{
+    public sealed class VCenterManagementComponent : PlatformPluginComponentAdapter
+    {
+        ComponentUid _pluginUid;
+        ITaskService _taskService;
+        IPluginsService _pluginService;
+
+        public VCenterManagementComponent(IPlatform platform, IModelsMapper mapper = null) : base("MiveRel.vCenterManagementPlugin", platform, mapper)
+        {
+            _taskService = Platform?.Services.GetService<ITaskService>();
+            _pluginService = Platform?.Services.GetService<IPluginsService>();
+
+            _pluginUid = _pluginService?.LookupPlugin("5FBE7941-A530-46B6-A39E-E9FA37FB5483");
+        }
+
+    }
+}

@@ -1,0 +1,17 @@
+using System.Runtime.Serialization;
+using LanroLia.DTO;
+
+namespace MiveRel.vCenterPlugin.Setup.Rest.DTO
+{
+    public class DtoPluginDeployResult : DtoBase
+    {
+        [DataMember(Name = "pluginUrl")]
+        public string PluginUrl { get; set; }
+
+        [DataMember(Name = "applianceDocumentationUrl")]
+        public string ApplianceDocumentationUrl { get; set; }
+
+        [DataMember(Name = "vsaConsoleUrl")]
+        public string VsaConsoleUrl { get; set; }
+    }
+}
