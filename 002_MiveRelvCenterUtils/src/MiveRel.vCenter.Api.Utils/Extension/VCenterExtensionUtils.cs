@@ -1,4 +1,4 @@
-using LanroLia.Common.Data.Model.Platform.ErrorModel;
+using LanroLia.Common.Data.Model.Platform;
 using LanroLia.Common.Log;
 using MiveRel.vCenter.Utils.Appliance;
 using MiveRel.vCenter.Utils.Extensions;

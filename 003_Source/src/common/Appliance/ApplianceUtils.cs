@@ -517,7 +517,7 @@ namespace MiveRel.vCenterPlugin.Common.Appliance
 
             var rr = JsonConvert.DeserializeObject<ScriptOutputResult>(outVal);
 
-            if (rr == null || rr.Status != VBashStatus.OK)
+            if (rr == null || rr.Status != ScriptExecutionStatus.Completed)
                 return false;
 
             var rPropsArr = rr.Result; 

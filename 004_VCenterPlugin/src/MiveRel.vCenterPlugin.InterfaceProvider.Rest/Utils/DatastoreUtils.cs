@@ -8,6 +8,7 @@ using LanroLia.Common.Log;
 using MiveRel.vCenterPlugin.Common;
 using VMware.Vim;
 using IOperationProgress = LanroLia.Common.Progress.IOperationProgress;
+using Datastore = VMware.Vim.Datastore;
 
 namespace LanroLia.Platform.VMware.vCenter
 {
@@ -178,7 +179,7 @@ namespace LanroLia.Platform.VMware.vCenter
                             throw new Exception($"No access to ESXi '{host}' host's storage system");
                         }
                         
-                        if ((int)(rescanConfig.RescanType & ERescanType.HBA) != 0)
+                        if ((int)(rescanConfig.RescanType & EDatastoreRescanType.AllHBA) != 0)
                         {
                             try
                             {
@@ -195,7 +196,7 @@ namespace LanroLia.Platform.VMware.vCenter
                                                     $"Error ('{ex.Message}')");
                             }
                         }
-                        if (!(((int)(rescanConfig.RescanType & ERescanType.VMFS))==0))
+                        if (!(((int)(rescanConfig.RescanType & EDatastoreRescanType.VMFS))==0))
                         {
                             try
                             {
@@ -280,11 +281,10 @@ namespace LanroLia.Platform.VMware.vCenter
                     {
                         nasVolSpec.RemoteHost = nasVolSpec.RemoteHostNames[0];
                     }
-                    dsSystem.CreateNasDatastore(nasVolSpec);
+                    var newDsRef = dsSystem.CreateNasDatastore(nasVolSpec);
                     storageSystem.RefreshStorageSystem();
                     
                     Log.Trace($"Do create new Datastore [ESXi:'{host.Name}', VolumeName:'{spec?.Vmfs?.VolumeName}'");
-                    var newDsRef = dsSystem.CreateVmfsDatastore(spec);
 
                     if (newDsRef == null)
                     {
@@ -489,7 +489,7 @@ namespace LanroLia.Platform.VMware.vCenter
                     VmfsDatastoreOption opt = dsSystem.QueryVmfsDatastoreCreateOptions
                         (
                         swDisks.First().DevicePath, 
-                        (version == EVmfsType.VMFS_6 ? 6 : 5)
+                        (version == EVmfsType.VMFS6 ? 6 : 5)
                         )
                         ?.FirstOrDefault();
 

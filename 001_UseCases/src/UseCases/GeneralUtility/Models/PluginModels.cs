@@ -5,7 +5,7 @@ using Newtonsoft.Json.Converters;
 using LanroLia.Common.Data.Model;
 using LanroLia.Common.InterfaceProvider.Rest.Models;
 
-namespace LanroLia.Platform.InterfaceProvider.vCenter.Models;
+namespace MiveRel.vCenterPlugin.InterfaceProvider.Rest.Models;
 
 [DataContract]
 public class PluginBuildInfo

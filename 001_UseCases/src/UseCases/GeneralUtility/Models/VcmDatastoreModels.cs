@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Text.Json.Serialization;
 
-namespace LanroLia.Platform.InterfaceProvider.vCenter.Models;
+namespace MiveRel.vCenterPlugin.InterfaceProvider.Rest.Models;
 
 [DataContract]
 public class Datastore : ModelObject
@@ -13,7 +13,7 @@ public class Datastore : ModelObject
     [DataMember(Name = "vCenterName")]
     public string VCenterName { get; set; }
     [DataMember(Name = "miverel_device")]
-    public string Miverel_device { get; set; }
+    public string MiverelDevice { get; set; }
     [DataMember(Name = "hostsMount")]
     public List<HostMountInfo> HostsMount { get; set; }
 }
@@ -36,11 +36,15 @@ public class DatastoreCreateConfig
 [DataContract]
 public class VmfsDatastoreCreateConfig : DatastoreCreateConfig
 {
-    [DataMember(Name = "deviceInfo")]
-    public VirtualDeviceModel DeviceInfo { get; set; }
+    [DataMember(Name = "devices")]
+    public VirtualDeviceModel[] Devices { get; set; }
     [DataMember(Name = "version")]
     [JsonConverter(typeof(StringEnumConverter))]
     public EVmfsType Version { get; set; }
+    [DataMember(Name = "isMPIO")]
+    public bool IsMPIO { get; set; }
+    [DataMember(Name = "generateUniqueName")]
+    public bool GenerateUniqueName { get; set; }
 }
 
 [DataContract]
@@ -110,7 +114,7 @@ public class NfsShare
     [DataMember(Name = "remotePath")]
     public string RemotePath { get; set; }
     [DataMember(Name = "version")]
-    public ENfsType Version { get; set; } = ENfsType.NFS3;
+    public ENfsType Version { get; set; } = ENfsType.NFSv3;
 }
 
 [JsonConverter(typeof(StringEnumConverter))]
@@ -130,7 +134,7 @@ public enum ENfsType
     [EnumMember(Value = "nfs_41")]
     NFS41,
     [EnumMember(Value = "nfs_3")]
-    NFS3
+    NFSv3
 }
 
 [JsonConverter(typeof(StringEnumConverter))]

@@ -3,13 +3,13 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using LanroLia.Common.Data.Model;
 
-namespace LanroLia.Platform.InterfaceProvider.vCenter.Models;
+namespace MiveRel.vCenterPlugin.InterfaceProvider.Rest.Models;
 
 [DataContract]
 public class VirtualDeviceModel
 {
     [DataMember(Name = "iscsiAddress")]
-    public string IscsiAddress { get; set; }
+    public string[] IscsiAddress { get; set; }
 
     [DataMember(Name = "targetIqn")]
     public string TargetIqn { get; set; }

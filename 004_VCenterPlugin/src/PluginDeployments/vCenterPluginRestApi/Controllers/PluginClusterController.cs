@@ -17,7 +17,6 @@ using MiveRel.vCenterPlugin.Common.StorageBrowser.Models;
 using MiveRel.vCenterPlugin.InterfaceProvider.Rest.DataServices;
 using MiveRel.vCenterPlugin.InterfaceProvider.Rest.Models;
 using LanroLia.Platform.InterfaceProvider.vCenter.DataServices;
-using SSH7458_IP_Installer =  LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Appliance7458.Installer;
 using AutoMapper;
 using LanroLia.Common.Configuration;
 namespace LanroLia.Platform.InterfaceProvider.vCenter.Controllers;

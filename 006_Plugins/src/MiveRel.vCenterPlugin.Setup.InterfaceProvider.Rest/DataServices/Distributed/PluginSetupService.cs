@@ -553,7 +553,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
                                 result = VCenterPluginUtils.BindAppliance(deploySettings.vCenter, deploy,
                                     deployMonitor, persistStorage,
                                     executionContext.CancelToken,
-                                    VCenterPluginUtils.ApplianceBindType.UpdatePlugin);
+                                    VCenterPluginUtils.ApplianceBindType.ReconfigurePlugin);
                                 break;
                             case PluginDeploymentType.DeployAppliance:
                                 result = VCenterPluginUtils.BindAppliance(deploySettings.vCenter, deploy,
@@ -585,7 +585,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
                         Log.Info("[Install] Installation complete.");
 
                         ApplianceUtils.WriteApplianceEvent($"Plugin deployed to vCenter '{deploySettings.vCenter.Ip}'",
-                            EntityType.Vms, deploySettings.vCenter.Login, 3);
+                            EntityType.vCenterUser, deploySettings.vCenter.Login, 3);
 
                         return CommandResponse.CreateCompleteResponse(DtoOperationResult.Complete(deployResult));
                     }
@@ -642,7 +642,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
                     else
                     {
                         ApplianceUtils.WriteApplianceEvent($"Plugin upgraded on vCenter '{upgradeSettings.vCenter.Ip}'",
-                            EntityType.Vms, upgradeSettings.vCenter.Login, 3);
+                            EntityType.vCenterUser, upgradeSettings.vCenter.Login, 3);
                     }
                     return CommandResponse.CreateCompleteResponse(operationResult == null ? DtoOperationResult.Failed(
                         "MiveRel vCenter Plugin upgrade has failed. To troubleshoot the issue, please download and review the upgrade logs",
@@ -725,7 +725,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
 
                         ApplianceUtils.WriteApplianceEvent(
                             $"Plugin uninstalled from vCenter '{removeSettings.vCenter.Ip}'",
-                            EntityType.Vms, removeSettings.vCenter.Login, 3);
+                            EntityType.vCenterUser, removeSettings.vCenter.Login, 3);
 
                         Log?.Info("[UnInstall][Finished] Plugin uninstall finished");
                         removeMonitor?.Completed($"Uninstall completed");
@@ -824,7 +824,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
                 throw new VCenterException(ErrorModel.ErrorCodeEnum.NotLicensed, $"Failed to get license information.");
             }
 
-            if (!ApplianceUtils.ApplianceAllowed(ApplianceLicenseFlag.EnableCloudConnector, applianceLicense))
+            if (!ApplianceUtils.ApplianceAllowed(ApplianceLicenseFlag.VcenterPluginAllowed, applianceLicense))
             {
                 throw new VCenterException(ErrorModel.ErrorCodeEnum.NotLicensed,
                     $"The functionality is not licensed.");

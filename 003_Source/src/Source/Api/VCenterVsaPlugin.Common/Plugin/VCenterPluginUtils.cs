@@ -11,7 +11,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Extensions;
 using NLog;
 using LanroLia.Common.Configuration;
-using LanroLia.Common.Data.Model.Platform.ErrorModel;
+using static LanroLia.Common.Data.Model.Platform.ErrorModel;
 using LanroLia.Common.Log;
 using LanroLia.Common.Progress;
 using LanroLia.Common.Storage;
@@ -354,7 +354,7 @@ namespace MiveRel.vCenterPlugin.Common.Plugin
             var extUtils = new VCenterExtensionUtils(session);
 
             Log.Info("Checking if plugin is registered");
-            var registredPlugin = extUtils.FindRegisteredPlugin(pluginSettings.Id, throwIfNotExists: false);
+            var registredPlugin = extUtils.FindRegisteredPlugin(pluginSettings.Id);
             if (registredPlugin == null)
             {
                 Log.Error("No MiveRel plugin registered on vCenter. The new appliance can not be added");
@@ -393,7 +393,7 @@ namespace MiveRel.vCenterPlugin.Common.Plugin
                             Version = pluginSettings.Version,
                             Url = pluginSettings.ApplianceUrl,
                             Uid = pluginSettings.ApplianceUid,
-                            State = ApplianceState.Normal,
+                            State = ApplianceState.READY,
                             Name = pluginSettings.ApplianceName,
                             CertThumbprint = pluginSettings.ApplianceCertThumbprint,
                             Ip = new Uri(pluginSettings.ApplianceUrl).Host,

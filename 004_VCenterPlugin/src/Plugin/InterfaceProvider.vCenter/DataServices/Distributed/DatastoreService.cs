@@ -25,6 +25,8 @@ using static LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distribute
 
 namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
 {
+    using ITaskService = LanroLia.Common.Task.ITaskService;
+
     /// <summary>
     /// Service class provide methods to manage vCenter data-stores instances
     /// </summary>
@@ -241,22 +243,22 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
 
                         // Write log
                         ApplianceUtils.WriteApplianceEvent(
-                            message: "Successfully rescanned vCenter datastore",
-                            type: EntityType.Other,
-                            username: "vCenter Plugin",
-                            severity: 3,
-                            errorCode: 1000
+                            msg: "Successfully rescanned vCenter datastore",
+                            enType: EntityType.vCenterPlugin,
+                            enName: "vCenter Plugin",
+                            askApplianceAttempt: 3,
+                            waitForMs: 1000
                         );
 
                     }
                     catch (Exception e)
                     {
                         ApplianceUtils.WriteApplianceEvent(
-                            message: "Failed to rescan vCenter datastore",
-                            type: EntityType.Other,
-                            username: "vCenter Plugin",
-                            severity: 3,
-                            errorCode: 1000
+                            msg: "Failed to rescan vCenter datastore",
+                            enType: EntityType.vCenterPlugin,
+                            enName: "vCenter Plugin",
+                            askApplianceAttempt: 3,
+                            waitForMs: 1000
                         );
 
                         Log.Error("Datastore rescan failed. Error ('" + e.Message + "')");
@@ -293,10 +295,10 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
 
                         var dstore = new DatastoreUtils(vims).CreateNFSDatastore(
                             dsConfig.VolumeName,
+                            dsConfig.LocalPath,
                             dsConfig.AccessMode == vDataController.ENfsDatastoreAccessMode.ReadWrite
                                 ? "readWrite"
                                 : "readOnly",
-                            dsConfig.LocalPath,
                             dsConfig.ShareInfo,
                             monitor);
                         if (dstore == null)

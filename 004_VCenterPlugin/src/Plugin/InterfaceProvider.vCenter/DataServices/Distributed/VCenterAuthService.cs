@@ -10,7 +10,6 @@ using MiveRel.vCenter.Utils.Sessions;
 using MiveRel.vCenterPlugin.Common;
 using MiveRel.vCenterPlugin.InterfaceProvider.Rest.Models;
 using static MiveRel.vCenter.Utils.VCenterUtils;
-using vCenterVersionResponse = LanroLia.Common.Data.Model.Plugin.Responses.VCenterVersionResponse;
 
 namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
 {
@@ -41,7 +40,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
                     $"vcenter_szsid:'{(string.IsNullOrEmpty(ssId) ? "undefined" : "***")}']");
                 return new VCenterSessionValidationResult
                 {
-                    Status = ESessionValidationStatus.INVALID_PARAMS,
+                    Status = ESessionValidationStatus.InvalidData,
                     Description = "Invalid vCenter session data passed"
                 };
             }
@@ -53,7 +52,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
                 _logger.Error("No valid information about installed plugin found");
                 return new VCenterSessionValidationResult
                 {
-                    Status = ESessionValidationStatus.NOT_INSTALLED,
+                    Status = ESessionValidationStatus.Failed,
                     Description = "No valid information about installed plugin found"
                 };
             }
@@ -64,7 +63,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
                     _logger.Error("Plugin not installed");
                     return new VCenterSessionValidationResult
                     {
-                        Status = ESessionValidationStatus.NOT_INSTALLED,
+                        Status = ESessionValidationStatus.Failed,
                         Description = "Plugin not installed"
                     };
                 }
@@ -87,7 +86,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
                 vims?.Disconnect();
                 return new VCenterSessionValidationResult
                 {
-                    Status = ESessionValidationStatus.INVALID_SS_ID,
+                    Status = ESessionValidationStatus.Expired,
                     Description = "Invalid session ID"
                 };
             }
@@ -96,12 +95,12 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
 
             try
             {
-                if (!vims.HasPrivilegesOn(VCenterPrivilegeSets.REGULAR_PRIVILEGES, vims.Api.ServiceContent.RootFolder))
+                if (!vims.HasPrivilegesOn(VCenterPrivilegeSets.REGULAR_PRIVILEGES, new[] { vims.Api.ServiceContent.RootFolder }))
                 {
                     _logger.Error("Session user '" + vims.UserName + "' has not all privileges needed");
                     return new VCenterSessionValidationResult
                     {
-                        Status = ESessionValidationStatus.NOT_ENOUGH_PRIVILEGES,
+                        Status = ESessionValidationStatus.NoPrivileges,
                         Description = "Session user has not all privileges needed.",
                         User = vims.UserName ?? ""
                     };
@@ -112,7 +111,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
                 _logger.Error("Failed to check user privileges. Error: " + e.Message);
                 return new VCenterSessionValidationResult
                 {
-                    Status = ESessionValidationStatus.INVALID_SS_ID,
+                    Status = ESessionValidationStatus.Failed,
                     Description = "Failed to check user privileges."
                 };
             }
@@ -125,7 +124,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
 
             return new VCenterSessionValidationResult
             {
-                Status = ESessionValidationStatus.VALID,
+                Status = ESessionValidationStatus.Ok,
                 Description = null,
                 User = vims.UserName ?? "",
             };

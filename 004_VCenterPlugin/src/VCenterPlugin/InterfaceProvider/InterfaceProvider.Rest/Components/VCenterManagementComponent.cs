@@ -5,6 +5,7 @@ using LanroLia.Common.Data.Model.Mapper;
 using LanroLia.Common.InterfaceProvider.Rest.Components;
 using LanroLia.Common.Services;
 using LanroLia.Common.DTO;
+using LanroLia.Common.Task;
 
 using MiveRel.vCenterPlugin.Common.Exceptions;
 

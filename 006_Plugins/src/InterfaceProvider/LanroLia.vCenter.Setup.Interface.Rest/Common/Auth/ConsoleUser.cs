@@ -8,18 +8,10 @@ using LanroLia.Common.Log;
 using LanroLia.Utils;
 using LanroLia.Utils.JsonConverters;
 using MiveRel.vCenterPlugin.Common.Appliance;
+using RestSharp;
 
 namespace LanroLia.Platform.InterfaceProvider.vCenter.Common
 {
-    [DataContract]
-    public class AuthTokens
-    {
-        [DataMember(Name = "accessToken")]
-        public string AccessToken {get; set;}
-        [DataMember(Name = "refreshToken")]
-        public string RefreshToken {get; set;}
-    };
-
     [Serializable, DataContract]
     internal class LoginParams
     {

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using LanroLia.Common;
 using LanroLia.Common.Log;
+using NLog;
 using LanroLia.Common.InterfaceProvider.Rest.DataServices;
 using LanroLia.Platform.InterfaceProvider.vCenter.Common;
 using LanroLia.Platform.InterfaceProvider.vCenter.Common.Auth;

@@ -69,7 +69,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.Controllers
             {
                 sessionInfo = new VCenterSessionValidationResult()
                 {
-                    Status = ESessionValidationStatus.SessionNotActive,
+                    Status = ESessionValidationStatus.Failed,
                     Description = "Authentication service is not available"
                 };
             }

@@ -61,7 +61,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.Common.Auth
 
         public AuthTokens RenewToken(in string refreshJwt)
         {
-            AuthTokens authTokens = _consoleService.RenewToken(refreshJwt);
+            AuthTokens authTokens = _consoleService.RenewToken(refreshJwt, 0);
             return authTokens;
         }
 

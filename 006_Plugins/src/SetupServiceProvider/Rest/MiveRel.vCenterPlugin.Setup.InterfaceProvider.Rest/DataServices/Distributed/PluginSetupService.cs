@@ -133,10 +133,10 @@ namespace MiveRel.vCenterPlugin.Setup.Rest.DataServices.Distributed {
                 info.InstalledOnVCenter = config.GUID != currentVCenterGuid ? config.Host : vCenterCreds.Ip;
             } else if(info.IsMultiApplianceMode) {
                 Log.Info("Check if current appliance is already installed on target vCenter");
-                var currentApplianceId = ApplianceService.GetApplianceUid();
+                var currentApplianceId = ApplianceUtils.GetApplianceUid();
                 if(currentApplianceId != null) {
                     // appliance name is optional, make fallback if not configured
-                    var currentApplianceName = ApplianceService.GetApplianceName();
+                    var currentApplianceName = ApplianceUtils.GetApplianceName();
                     Log.Info($"Checking if current appliance '{ currentApplianceId }/{ (currentApplianceName??"unknown") }' is already installed on vCenter '{vCenterCreds.Ip}'");
                     if(vCtrPlugExt.Appliances.FirstOrDefault((apl) => apl.Uid == currentApplianceId && (apl.Name??"") == (currentApplianceName??"")) != null) {
                         info.InstalledOnVCenter = vCenterCreds.Ip;
@@ -192,10 +192,10 @@ namespace MiveRel.vCenterPlugin.Setup.Rest.DataServices.Distributed {
         /// </summary>
         /// <returns>URL to bundle file on plugin or current configuration</returns>
         public string PreparePluginLogBundle() {
-            var applianceIP = ApplianceService.GetApplianceManagementInterface()?.Ip?.ToString();
+            var applianceIP = ApplianceUtils.GetApplianceManagementInterface()?.Ip?.ToString();
             return GetLogDataService()?.CollectAndSaveLogs("www-plugin-setup-root",
                                          GetLogFilesList(),
-                                         ApplianceService.GetExternalSetupEndpoint(applianceIP),
+                                         ApplianceUtils.GetExternalSetupEndpoint(applianceIP),
                                          applianceIP);
         }
 
@@ -237,7 +237,7 @@ namespace MiveRel.vCenterPlugin.Setup.Rest.DataServices.Distributed {
                 var progress = new CommandProgressMonitor("Install plugin", executionContext, null);
                 try {
                     var vCtrExt = VCenterExtensionUtils.ConnectToVCenter(deploySettings.vCenter.Ip, deploySettings.vCenter.Login, deploySettings.vCenter.Password);
-                    var currentApplianceId = ApplianceService.GetApplianceUid();
+                    var currentApplianceId = ApplianceUtils.GetApplianceUid();
                     if (currentApplianceId == null) {
                         Log.Warn("No appliance UID configured");
                     }
@@ -257,10 +257,10 @@ namespace MiveRel.vCenterPlugin.Setup.Rest.DataServices.Distributed {
                             // taking plugin ip from entered data
                             pluginSettings.PluginIp = deploySettings.Settings.PluginIp;
                             // need to take localhost ip and https 443 port in all cases, since it is registering remote appliance
-                            pluginSettings.ApplianceUrl = ApplianceService.GetExternalApplianceEndpoint(null);
+                            pluginSettings.ApplianceUrl = ApplianceUtils.GetExternalApplianceEndpoint(null);
                             // since appliance web API is tunneled over https
-                            pluginSettings.ApplianceCertThumbprint = ApplianceService.GetApplianceWebConsoleCertificateThumbprint();
-                            pluginSettings.ApplianceName = ApplianceService.GetApplianceName();
+                            pluginSettings.ApplianceCertThumbprint = ApplianceUtils.GetApplianceWebConsoleCertificateThumbprint();
+                            pluginSettings.ApplianceName = ApplianceUtils.GetApplianceName();
                             pluginSettings.ApplianceUid = currentApplianceId;
                         } else {
                             throw new VCenterException(ErrorModel.ErrorCodeEnum.CannotBindAppliance, "Plugin already installed on vCenter '" + deploySettings.vCenter.Ip + "'");
@@ -274,18 +274,18 @@ namespace MiveRel.vCenterPlugin.Setup.Rest.DataServices.Distributed {
                             pluginSettings.PluginManifestUrl = VCenterPluginUtils.GetPluginManifestUrlForMultiAppliance(
                                 deploySettings.Settings.PluginIp);
                             // since appliance web API is tunneled over https
-                            pluginSettings.ApplianceUrl = ApplianceService.GetExternalApplianceEndpoint(null);
+                            pluginSettings.ApplianceUrl = ApplianceUtils.GetExternalApplianceEndpoint(null);
                             // pass self-signed cert thumbprint
-                            pluginSettings.ApplianceCertThumbprint = ApplianceService.GetApplianceWebConsoleCertificateThumbprint();
-                            pluginSettings.ApplianceName = ApplianceService.GetApplianceName();
+                            pluginSettings.ApplianceCertThumbprint = ApplianceUtils.GetApplianceWebConsoleCertificateThumbprint();
+                            pluginSettings.ApplianceName = ApplianceUtils.GetApplianceName();
                             pluginSettings.ApplianceUid = currentApplianceId;
                         } else {
-                            pluginSettings.PluginIp = ApplianceService.GetApplianceManagementInterface()?.Ip?.ToString();
+                            pluginSettings.PluginIp = ApplianceUtils.GetApplianceManagementInterface()?.Ip?.ToString();
                             // not pass appliance url (throws exception in case of unnecessary data)
                             // registration unified with standalone inst proces
                             pluginSettings.PluginManifestUrl = VCenterPluginUtils.GetPluginManifestUrlForAppliance(
                                                                     pluginSettings.PluginIp);
-                            pluginSettings.PluginCertThumbprint = ApplianceService.GetApplianceWebConsoleCertificateThumbprint();
+                            pluginSettings.PluginCertThumbprint = ApplianceUtils.GetApplianceWebConsoleCertificateThumbprint();
                         }
                     }
                     VCenterPluginDeployResult deployResult;
@@ -305,11 +305,11 @@ namespace MiveRel.vCenterPlugin.Setup.Rest.DataServices.Distributed {
                     result.PluginUrl = VCenterUtils.BuildPluginUrlWithinVCenter(deployResult.VCenterVersion,
                                                                                 deploySettings.vCenter.Ip,
                                                                                 pluginSettings.Id,
-                                                                                ApplianceService.GetApplianceUid());
+                                                                                ApplianceUtils.GetApplianceUid());
                     result.ApplianceDocumentationUrl = "https://docs.vendor.example/resource-library/san-and-nas/";
                     progress.Completed("Installation completed");
                     Log.Info("[Install] Installation complete.");
-                    ApplianceService.WriteApplianceEvent("Plugin deployed to vCenter '" + deploySettings.vCenter.Ip + "'.",
+                    ApplianceUtils.WriteApplianceEvent("Plugin deployed to vCenter '" + deploySettings.vCenter.Ip + "'.",
                                                  Common.Appliance.Models.Requests.EntityType.Appliance,
                                                  deploySettings.vCenter.Login, 3, 1000);
                     return CommandResponse.CreateCompleteResponse(
@@ -342,7 +342,7 @@ namespace MiveRel.vCenterPlugin.Setup.Rest.DataServices.Distributed {
                 if(result == null) {
                     logsBundle = PreparePluginLogBundle();
                 } else {
-                    ApplianceService.WriteApplianceEvent("Plugin upgraded on vCenter '" + upgradeSettings.vCenter.Ip + "'.",
+                    ApplianceUtils.WriteApplianceEvent("Plugin upgraded on vCenter '" + upgradeSettings.vCenter.Ip + "'.",
                                              Common.Appliance.Models.Requests.EntityType.Appliance,
                                              upgradeSettings.vCenter.Login, 3, 1000);
                 }
@@ -405,7 +405,7 @@ namespace MiveRel.vCenterPlugin.Setup.Rest.DataServices.Distributed {
                     if(executionContext.CancelToken.IsCancellationRequested) {
                         return CommandResponse.CreateCanceledOperationResponse(result, "Uninstall canceled");
                     }
-                    ApplianceService.WriteApplianceEvent("Plugin uninstalled from vCenter '" + removeSettings.vCenter.Ip + "'.",
+                    ApplianceUtils.WriteApplianceEvent("Plugin uninstalled from vCenter '" + removeSettings.vCenter.Ip + "'.",
                                                  Common.Appliance.Models.Requests.EntityType.Appliance,
                                                  removeSettings.vCenter.Login, 3, 1000);
                     Log?.Info("[UnInstall][Finished] Plugin uninstall finished");
@@ -474,18 +474,18 @@ namespace MiveRel.vCenterPlugin.Setup.Rest.DataServices.Distributed {
         /// </summary>
         /// <returns>Plugin Appliance info object</returns>
         public ApplianceInfo GetApplianceInfo() {
-            var appEnvironment = ApplianceService.GetApplianceEnvironment();
+            var appEnvironment = ApplianceUtils.GetApplianceEnvironment();
             return new ApplianceInfo() {
-                ApplianceConfigured = ApplianceService.IsApplianceConfigured(appEnvironment),
-                Endpoint = ApplianceService.GetExternalApplianceEndpoint(),
+                ApplianceConfigured = ApplianceUtils.IsApplianceConfigured(appEnvironment),
+                Endpoint = ApplianceUtils.GetExternalApplianceEndpoint(),
                 Id = appEnvironment.NodeId,
-                Name = ApplianceService.GetApplianceName(),
+                Name = ApplianceUtils.GetApplianceName(),
                 Description = appEnvironment.Description
             };
         }
 
         public static string GetApplianceEndpoint() {
-            return ApplianceService.GetExternalApplianceEndpoint();
+            return ApplianceUtils.GetExternalApplianceEndpoint();
         }
         #endregion
 

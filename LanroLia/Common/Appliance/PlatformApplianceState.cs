@@ -1,0 +1,8 @@
+namespace LanroLia.Common.Appliance
+{
+    public enum PlatformApplianceState
+    {
+        Running,
+        PreparedForUpgrade
+    }
+}

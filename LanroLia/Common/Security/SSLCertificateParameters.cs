@@ -1,0 +1,18 @@
+namespace LanroLia.Common.Security
+{
+    /// <summary>Subject fields of the SSL certificates the appliance issues.</summary>
+    public class SSLCertificateParameters
+    {
+        public string CommonName { get; set; }
+
+        public string StateOrProvinceName { get; set; }
+
+        public string CountryName { get; set; }
+
+        public string EmailAddress { get; set; }
+
+        public string OrganizationName { get; set; }
+
+        public string OrganizationalUnitName { get; set; }
+    }
+}

@@ -1,0 +1,38 @@
+// Stand-in for the RestSharp.Serializers.NewtonsoftJson package (served only for RestSharp 108): the members the code
+// calls, written from its callers, handing the JSON work to Newtonsoft.Json.
+using Newtonsoft.Json;
+using RestSharp.Serializers;
+
+namespace RestSharp.Serializers.NewtonsoftJson
+{
+    public class JsonNetSerializer : IRestSerializer, ISerializer, IDeserializer
+    {
+        private readonly JsonSerializerSettings _settings;
+
+        public JsonNetSerializer(JsonSerializerSettings settings = null)
+        {
+            _settings = settings ?? new JsonSerializerSettings();
+        }
+
+        public ContentType ContentType { get; set; } = ContentType.Json;
+
+        public string Serialize(object obj) => obj == null ? null : JsonConvert.SerializeObject(obj, _settings);
+
+        public string Serialize(Parameter parameter) => Serialize(parameter.Value);
+
+        public T Deserialize<T>(RestResponse response) =>
+            response.Content == null ? default : JsonConvert.DeserializeObject<T>(response.Content, _settings);
+
+        public ISerializer Serializer => this;
+        public IDeserializer Deserializer => this;
+        public string[] AcceptedContentTypes => ContentType.JsonAccept;
+        public SupportsContentType SupportsContentType => contentType => contentType.Value.Contains("json", StringComparison.OrdinalIgnoreCase);
+        public DataFormat DataFormat => DataFormat.Json;
+    }
+
+    public static class RestClientExtensions
+    {
+        public static SerializerConfig UseNewtonsoftJson(this SerializerConfig config, JsonSerializerSettings settings = null) =>
+            config.UseSerializer(() => new JsonNetSerializer(settings));
+    }
+}
