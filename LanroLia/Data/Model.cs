@@ -60,6 +60,7 @@ namespace LanroLia.Common.Data.Model.Platform
             HttpErrorHandlerNotAvailible,
             SERVER_NOT_AVAILABLE,
             ServiceNotAvailable,
+            Busy,
             ConnectionFailed,
             RestConnectionException,
             RestHostUnreachableException,

@@ -69,6 +69,7 @@ namespace LanroLia.Common.InterfaceProvider.Rest
                     return 501;
                 case ErrorModel.ErrorCodeEnum.SERVER_NOT_AVAILABLE:
                 case ErrorModel.ErrorCodeEnum.ServiceNotAvailable:
+                case ErrorModel.ErrorCodeEnum.Busy:
                 case ErrorModel.ErrorCodeEnum.ConnectionFailed:
                 case ErrorModel.ErrorCodeEnum.RestConnectionException:
                 case ErrorModel.ErrorCodeEnum.RestHostUnreachableException:

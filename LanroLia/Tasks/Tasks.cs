@@ -56,6 +56,7 @@ namespace LanroLia.Common.Progress
     {
         IOperationProgress StartOperation(string name, string description, int weight);
         IOperationProgress Report(int percent);
+        IOperationProgress ReportIncremental(uint percent);
         void Completed(string message = null);
         void Failed(string message = null);
     }
@@ -227,6 +228,7 @@ namespace LanroLia.Common.Command
         private readonly int _start;
         private readonly int _weight;
         private int _done;
+        private int _reported;
 
         public CommandProgressMonitor(string name, IExecutionContext context, IOperationProgress parent = null)
             : this(name, context, parent as CommandProgressMonitor, 0, 100)
@@ -258,9 +260,12 @@ namespace LanroLia.Common.Command
 
         public IOperationProgress Report(int percent)
         {
+            _reported = Math.Clamp(percent, 0, 100);
             _context?.SetProgress(Absolute(percent), _name);
             return this;
         }
+
+        public IOperationProgress ReportIncremental(uint percent) => Report(_reported + (int)percent);
 
         public void Completed(string message = null)
         {

@@ -75,7 +75,7 @@ echo "machine uuid: $(cat /etc/miverel/machine.uuid)"
 
 # web console certificate (self-signed), as PluginCertificateStore reads it
 if [[ ! -s /etc/ssl/certs/miverel/san_and_nas_web_server.crt || ! -s /etc/ssl/private/san_and_nas_web_server.key ]]; then
-    /opt/miverel/miverel-network-tools/generate_http_cert.py web -defaults_file "$HERE/generate_plugin_certificate.conf"
+    /opt/miverel/miverel-network-tools/generate_http_cert.py web -defaults_file "$HERE/../../003_Source/generate_plugin_certificate.conf"
 fi
 echo "web console certificate: /etc/ssl/certs/miverel/san_and_nas_web_server.crt"
 
