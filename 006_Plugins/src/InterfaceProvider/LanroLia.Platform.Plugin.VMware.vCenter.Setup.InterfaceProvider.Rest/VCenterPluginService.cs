@@ -19,7 +19,6 @@ using LanroLia.Utils;
 using MiveRel.vCenter.Utils;
 using MiveRel.vCenter.Utils.Cache;
 using MiveRel.vCenter.Utils.DTO;
-using MiveRel.vCenter.Utils.Models;
 using VMware.Vim;
 
 namespace LanroLia.Platform.VMware.vCenter

@@ -133,10 +133,10 @@ namespace MiveRel.vCenterPlugin.Setup.Rest.DataServices.Distributed {
                 info.InstalledOnVCenter = config.GUID != currentVCenterGuid ? config.Host : vCenterCreds.Ip;
             } else if(info.IsMultiApplianceMode) {
                 Log.Info("Check if current appliance is already installed on target vCenter");
-                var currentApplianceId = ApplianceUtils.GetApplianceUid();
+                var currentApplianceId = ApplianceService.GetApplianceUid();
                 if(currentApplianceId != null) {
                     // appliance name is optional, make fallback if not configured
-                    var currentApplianceName = ApplianceUtils.GetApplianceName();
+                    var currentApplianceName = ApplianceService.GetApplianceName();
                     Log.Info($"Checking if current appliance '{ currentApplianceId }/{ (currentApplianceName??"unknown") }' is already installed on vCenter '{vCenterCreds.Ip}'");
                     if(vCtrPlugExt.Appliances.FirstOrDefault((apl) => apl.Uid == currentApplianceId && (apl.Name??"") == (currentApplianceName??"")) != null) {
                         info.InstalledOnVCenter = vCenterCreds.Ip;
@@ -192,10 +192,10 @@ namespace MiveRel.vCenterPlugin.Setup.Rest.DataServices.Distributed {
         /// </summary>
         /// <returns>URL to bundle file on plugin or current configuration</returns>
         public string PreparePluginLogBundle() {
-            var applianceIP = ApplianceUtils.GetApplianceManagementInterface()?.Ip?.ToString();
+            var applianceIP = ApplianceService.GetApplianceManagementInterface()?.Ip?.ToString();
             return GetLogDataService()?.CollectAndSaveLogs("www-plugin-setup-root",
                                          GetLogFilesList(),
-                                         ApplianceUtils.GetExternalSetupEndpoint(applianceIP),
+                                         ApplianceService.GetExternalSetupEndpoint(applianceIP),
                                          applianceIP);
         }
 
@@ -237,7 +237,7 @@ namespace MiveRel.vCenterPlugin.Setup.Rest.DataServices.Distributed {
                 var progress = new CommandProgressMonitor("Install plugin", executionContext, null);
                 try {
                     var vCtrExt = VCenterExtensionUtils.ConnectToVCenter(deploySettings.vCenter.Ip, deploySettings.vCenter.Login, deploySettings.vCenter.Password);
-                    var currentApplianceId = ApplianceUtils.GetApplianceUid();
+                    var currentApplianceId = ApplianceService.GetApplianceUid();
                     if (currentApplianceId == null) {
                         Log.Warn("No appliance UID configured");
                     }
@@ -257,10 +257,10 @@ namespace MiveRel.vCenterPlugin.Setup.Rest.DataServices.Distributed {
                             // taking plugin ip from entered data
                             pluginSettings.PluginIp = deploySettings.Settings.PluginIp;
                             // need to take localhost ip and https 443 port in all cases, since it is registering remote appliance
-                            pluginSettings.ApplianceUrl = ApplianceUtils.GetExternalApplianceEndpoint(null);
+                            pluginSettings.ApplianceUrl = ApplianceService.GetExternalApplianceEndpoint(null);
                             // since appliance web API is tunneled over https
-                            pluginSettings.ApplianceCertThumbprint = ApplianceUtils.GetApplianceWebConsoleCertificateThumbprint();
-                            pluginSettings.ApplianceName = ApplianceUtils.GetApplianceName();
+                            pluginSettings.ApplianceCertThumbprint = ApplianceService.GetApplianceWebConsoleCertificateThumbprint();
+                            pluginSettings.ApplianceName = ApplianceService.GetApplianceName();
                             pluginSettings.ApplianceUid = currentApplianceId;
                         } else {
                             throw new VCenterException(ErrorModel.ErrorCodeEnum.CannotBindAppliance, "Plugin already installed on vCenter '" + deploySettings.vCenter.Ip + "'");
@@ -274,18 +274,18 @@ namespace MiveRel.vCenterPlugin.Setup.Rest.DataServices.Distributed {
                             pluginSettings.PluginManifestUrl = VCenterPluginUtils.GetPluginManifestUrlForMultiAppliance(
                                 deploySettings.Settings.PluginIp);
                             // since appliance web API is tunneled over https
-                            pluginSettings.ApplianceUrl = ApplianceUtils.GetExternalApplianceEndpoint(null);
+                            pluginSettings.ApplianceUrl = ApplianceService.GetExternalApplianceEndpoint(null);
                             // pass self-signed cert thumbprint
-                            pluginSettings.ApplianceCertThumbprint = ApplianceUtils.GetApplianceWebConsoleCertificateThumbprint();
-                            pluginSettings.ApplianceName = ApplianceUtils.GetApplianceName();
+                            pluginSettings.ApplianceCertThumbprint = ApplianceService.GetApplianceWebConsoleCertificateThumbprint();
+                            pluginSettings.ApplianceName = ApplianceService.GetApplianceName();
                             pluginSettings.ApplianceUid = currentApplianceId;
                         } else {
-                            pluginSettings.PluginIp = ApplianceUtils.GetApplianceManagementInterface()?.Ip?.ToString();
+                            pluginSettings.PluginIp = ApplianceService.GetApplianceManagementInterface()?.Ip?.ToString();
                             // not pass appliance url (throws exception in case of unnecessary data)
                             // registration unified with standalone inst proces
                             pluginSettings.PluginManifestUrl = VCenterPluginUtils.GetPluginManifestUrlForAppliance(
                                                                     pluginSettings.PluginIp);
-                            pluginSettings.PluginCertThumbprint = ApplianceUtils.GetApplianceWebConsoleCertificateThumbprint();
+                            pluginSettings.PluginCertThumbprint = ApplianceService.GetApplianceWebConsoleCertificateThumbprint();
                         }
                     }
                     VCenterPluginDeployResult deployResult;
@@ -305,11 +305,11 @@ namespace MiveRel.vCenterPlugin.Setup.Rest.DataServices.Distributed {
                     result.PluginUrl = VCenterUtils.BuildPluginUrlWithinVCenter(deployResult.VCenterVersion,
                                                                                 deploySettings.vCenter.Ip,
                                                                                 pluginSettings.Id,
-                                                                                ApplianceUtils.GetApplianceUid());
+                                                                                ApplianceService.GetApplianceUid());
                     result.ApplianceDocumentationUrl = "https://docs.vendor.example/resource-library/san-and-nas/";
                     progress.Completed("Installation completed");
                     Log.Info("[Install] Installation complete.");
-                    ApplianceUtils.WriteApplianceEvent("Plugin deployed to vCenter '" + deploySettings.vCenter.Ip + "'.",
+                    ApplianceService.WriteApplianceEvent("Plugin deployed to vCenter '" + deploySettings.vCenter.Ip + "'.",
                                                  Common.Appliance.Models.Requests.EntityType.Appliance,
                                                  deploySettings.vCenter.Login, 3, 1000);
                     return CommandResponse.CreateCompleteResponse(
@@ -342,7 +342,7 @@ namespace MiveRel.vCenterPlugin.Setup.Rest.DataServices.Distributed {
                 if(result == null) {
                     logsBundle = PreparePluginLogBundle();
                 } else {
-                    ApplianceUtils.WriteApplianceEvent("Plugin upgraded on vCenter '" + upgradeSettings.vCenter.Ip + "'.",
+                    ApplianceService.WriteApplianceEvent("Plugin upgraded on vCenter '" + upgradeSettings.vCenter.Ip + "'.",
                                              Common.Appliance.Models.Requests.EntityType.Appliance,
                                              upgradeSettings.vCenter.Login, 3, 1000);
                 }
@@ -405,7 +405,7 @@ namespace MiveRel.vCenterPlugin.Setup.Rest.DataServices.Distributed {
                     if(executionContext.CancelToken.IsCancellationRequested) {
                         return CommandResponse.CreateCanceledOperationResponse(result, "Uninstall canceled");
                     }
-                    ApplianceUtils.WriteApplianceEvent("Plugin uninstalled from vCenter '" + removeSettings.vCenter.Ip + "'.",
+                    ApplianceService.WriteApplianceEvent("Plugin uninstalled from vCenter '" + removeSettings.vCenter.Ip + "'.",
                                                  Common.Appliance.Models.Requests.EntityType.Appliance,
                                                  removeSettings.vCenter.Login, 3, 1000);
                     Log?.Info("[UnInstall][Finished] Plugin uninstall finished");
@@ -474,18 +474,18 @@ namespace MiveRel.vCenterPlugin.Setup.Rest.DataServices.Distributed {
         /// </summary>
         /// <returns>Plugin Appliance info object</returns>
         public ApplianceInfo GetApplianceInfo() {
-            var appEnvironment = ApplianceUtils.GetApplianceEnvironment();
+            var appEnvironment = ApplianceService.GetApplianceEnvironment();
             return new ApplianceInfo() {
-                ApplianceConfigured = ApplianceUtils.IsApplianceConfigured(appEnvironment),
-                Endpoint = ApplianceUtils.GetExternalApplianceEndpoint(),
+                ApplianceConfigured = ApplianceService.IsApplianceConfigured(appEnvironment),
+                Endpoint = ApplianceService.GetExternalApplianceEndpoint(),
                 Id = appEnvironment.NodeId,
-                Name = ApplianceUtils.GetApplianceName(),
+                Name = ApplianceService.GetApplianceName(),
                 Description = appEnvironment.Description
             };
         }
 
         public static string GetApplianceEndpoint() {
-            return ApplianceUtils.GetExternalApplianceEndpoint();
+            return ApplianceService.GetExternalApplianceEndpoint();
         }
         #endregion
 
