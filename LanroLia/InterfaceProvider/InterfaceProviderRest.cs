@@ -3,6 +3,8 @@ using LanroLia.Common.InterfaceProvider.Rest.Configuration;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using NLog.Extensions.Logging;
 
 namespace LanroLia.Common.InterfaceProvider.Rest
 {
@@ -39,6 +41,7 @@ namespace LanroLia.Common.InterfaceProvider.Rest
 
             _host = new HostBuilder()
                 .ConfigureServices(services => services.AddSingleton<IHostLifetime, PlatformHostLifetime>())
+                .ConfigureLogging(logging => logging.ClearProviders().AddNLog())
                 .ConfigureWebHost(webHost =>
                 {
                     webHost.UseKestrel().UseUrls(url).UseContentRoot(Directory.GetCurrentDirectory());

@@ -65,6 +65,7 @@ namespace LanroLia.Common.InterfaceProvider.Rest
                         options.IncludeXmlComments(xmlDoc);
                     SwaggerSetupFilters(options);
                 });
+                services.AddSwaggerGenNewtonsoftSupport();
             }
         }
 

@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs and starts the stand-in for the MiveRel storage appliance (needs root):
 #   start.sh        install the scripts and files (idempotent), start the console service (:8100)
-#                   and the licence manager (:8200) unless something already listens there
+#                   the licence manager (:8200) and the HTTPS web front (:443) unless something already listens there
 #   start.sh stop   stop the services this script started
 set -euo pipefail
 
@@ -47,6 +47,7 @@ mkdir -p "$RUN_DIR"
 if [[ "${1:-}" == "stop" ]]; then
     stop_one console_service
     stop_one license_manager
+    stop_one web_front
     exit 0
 fi
 
@@ -81,3 +82,4 @@ echo "web console certificate: /etc/ssl/certs/miverel/san_and_nas_web_server.crt
 
 start_one console_service 8100
 start_one license_manager 8200
+start_one web_front 443
