@@ -4,10 +4,11 @@
 #       writes the nginx site serving the plugin on the virtual IP (HTTPS with the plugin cluster
 #       certificate, proxied to the plugin REST on localhost:5001);
 #   config_nginx_for_keepalived.py -d 1
-#       removes it. (Only the file: no nginx runs here.)
+#       removes it. Either way a running nginx (the appliance web front, see start.sh) reloads it.
 import argparse
 import ipaddress
 import os
+import subprocess
 import sys
 
 CONF = "/etc/nginx/conf.d/miverel-plugin-keepalived.conf"
@@ -27,7 +28,7 @@ def main():
             print(f"removed {CONF}")
         else:
             print(f"no {CONF} to remove")
-        return 0
+        return reload()
 
     if args.a is None:
         ap.error("missing -a")
@@ -41,10 +42,12 @@ server {{
     listen {vip}:443 ssl;
     ssl_certificate {PLUGIN_CERT};
     ssl_certificate_key {PLUGIN_KEY};
+    ssl_verify_client optional_no_ca;
 
     location /plugin/api/ {{
         proxy_pass http://127.0.0.1:5001/api/;
-        proxy_set_header X-Forwarded-For $proxy_add_x_forwarded_for;
+        proxy_set_header X-Forwarded-For $remote_addr;
+        proxy_set_header X-SSL-Cert-Fingerprint $ssl_client_fingerprint;
     }}
     location / {{
         proxy_pass http://127.0.0.1:5001/;
@@ -55,6 +58,12 @@ server {{
     with open(CONF, "w") as f:
         f.write(conf)
     print(f"written {CONF} [vip:{vip}]")
+    return reload()
+
+
+def reload():
+    if os.path.exists("/run/nginx.pid"):
+        return subprocess.call(["nginx", "-s", "reload"])
     return 0
 
 

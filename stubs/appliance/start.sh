@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs and starts the stand-in for the MiveRel storage appliance (needs root):
 #   start.sh        install the scripts and files (idempotent), start the console service (:8100)
-#                   the licence manager (:8200) and the HTTPS web front (:443) unless something already listens there
+#                   and the licence manager (:8200) unless something already listens there, and the web front (nginx)
 #   start.sh stop   stop the services this script started
 set -euo pipefail
 
@@ -47,7 +47,6 @@ mkdir -p "$RUN_DIR"
 if [[ "${1:-}" == "stop" ]]; then
     stop_one console_service
     stop_one license_manager
-    stop_one web_front
     exit 0
 fi
 
@@ -82,4 +81,9 @@ echo "web console certificate: /etc/ssl/certs/miverel/san_and_nas_web_server.crt
 
 start_one console_service 8100
 start_one license_manager 8200
-start_one web_front 443
+
+# web front: nginx on the management address (nginx-appliance.conf) and the plugin virtual IP (config_nginx_for_keepalived.py)
+command -v nginx >/dev/null || { apt-get update >/dev/null; DEBIAN_FRONTEND=noninteractive apt-get install -y nginx-light >/dev/null; }
+install -D -m 0644 "$HERE/nginx-appliance.conf" /etc/nginx/conf.d/miverel-appliance.conf
+if [[ -s /run/nginx.pid ]] && kill -0 "$(cat /run/nginx.pid)" 2>/dev/null; then nginx -s reload; else nginx; fi
+echo "nginx: web front on https://127.0.0.1:443 (/vcenter/setup/, /vcenter/plugin/api/)"

@@ -1,11 +1,8 @@
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Security;
-using System.Net.Sockets;
 using LanroLia.Common.Storage;
 using MiveRel.vCenter.Utils;
-using MiveRel.vCenter.Utils.Sessions;
 using MiveRel.vCenterPlugin.Common;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -74,10 +71,7 @@ namespace MiveRel.vCenterPlugin.Tests.Service
         {
             await _service.LoginAsync();
             var valid = await PostAsync("setup/validateVcenterCreds", Creds(StandIns.AdminPassword));
-            using var tcp = new TcpClient(StandIns.VCenterIp, 443);
-            using var tls = new SslStream(tcp.GetStream(), false, (_, _, _, _) => true);
-            tls.AuthenticateAsClient(StandIns.VCenterIp);
-            Assert.Equal(string.Join(":", tls.RemoteCertificate.GetCertHash().Select(b => b.ToString("X2"))), (string)valid["thumbprint"]);
+            Assert.Equal(ServiceFixture.VCenterThumbprint(), (string)valid["thumbprint"]);
 
             var wrong = await PostAsync("setup/validateVcenterCreds", Creds("wrong"));
             Assert.Null((string)wrong["thumbprint"]);
@@ -96,8 +90,7 @@ namespace MiveRel.vCenterPlugin.Tests.Service
             using var https = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
             using var zip = new ZipArchive(await https.GetStreamAsync(bundleUrl));
             Assert.Contains(zip.Entries, e => e.Name == "vCenterPlugin.log");
-            Assert.Null(new VCenterExtensionUtils(VCenterApiSession.ConnectByCreds(StandIns.VCenterIp, StandIns.AdminUser, StandIns.AdminPassword))
-                .FindRegisteredPlugin(ApplicationInfoService.ApplicationUID));
+            Assert.Null(ServiceFixture.Extensions().FindRegisteredPlugin(ApplicationInfoService.ApplicationUID));
         }
 
         [Fact]
@@ -105,13 +98,16 @@ namespace MiveRel.vCenterPlugin.Tests.Service
         {
             await _service.LoginAsync();
             _service.DeployPlugin();
-            var extensions = new VCenterExtensionUtils(VCenterApiSession.ConnectByCreds(StandIns.VCenterIp, StandIns.AdminUser, StandIns.AdminPassword));
+            var extensions = ServiceFixture.Extensions();
             Assert.NotNull(extensions.FindRegisteredPlugin(ApplicationInfoService.ApplicationUID));
 
             var installed = await PostAsync("setup/checkPluginInstalled", Creds(StandIns.AdminPassword));
             Assert.Equal(ApplicationInfoService.ApplicationUID, (string)installed["id"]);
 
-            var removal = (JObject)JObject.Parse(await (await _service.Setup.PostAsync("setup/remove", null)).Content.ReadAsStringAsync());
+            var removal = JObject.Parse(await (await _service.Setup.PostAsync("setup/remove", null)).Content.ReadAsStringAsync());
+            for (var i = 0; i < 60 && new VCenterConfigurationProvider(_service.Platform).GetConfiguration().IsConfigured; i++)
+                await Task.Delay(500);
+            await _service.LoginAsync(); // the removal revokes the console sessions opened by token
             Assert.Equal("Completed", (string)(await ServiceFixture.WaitForTaskAsync(_service.Setup, (string)removal["id"]))["state"]);
             Assert.Null(extensions.FindRegisteredPlugin(ApplicationInfoService.ApplicationUID));
             Assert.False(new VCenterConfigurationProvider(_service.Platform).GetConfiguration().IsConfigured);

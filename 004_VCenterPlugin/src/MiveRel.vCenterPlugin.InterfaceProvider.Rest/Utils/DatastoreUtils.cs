@@ -275,7 +275,7 @@ namespace LanroLia.Platform.VMware.vCenter
                         RemotePath = shareInfo.RemotePath,
                         LocalPath = localPath==null?"nas_volume":localPath,
                         AccessMode = accessMode,
-                        Type = shareInfo.Version==ENfsType.NFSv3 ? "NFS" : "NFS4"
+                        Type = shareInfo.Version==ENfsType.NFSv3 ? "NFS" : "NFS41"
                     };
                     if (shareInfo.Version == ENfsType.NFSv3)
                     {
