@@ -18,19 +18,27 @@ namespace MiveRel.vCenterPlugin.Tests
 
         public static readonly string RepoRoot = FindRepoRoot();
 
+        /// <summary>Started afresh, so that no state of an earlier run (extensions, datastores, sessions) is left.</summary>
         private static readonly Lazy<bool> Started = new(() =>
         {
-            var start = Process.Start(new ProcessStartInfo("bash", Path.Combine(RepoRoot, "stubs", "start.sh"))
+            Run("stop");
+            Run("");
+            return true;
+        });
+
+        private static void Run(string argument)
+        {
+            var start = Process.Start(new ProcessStartInfo("bash", $"{Path.Combine(RepoRoot, "stubs", "start.sh")} {argument}")
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             });
-            var output = start.StandardOutput.ReadToEnd() + start.StandardError.ReadToEnd();
+            var output = start.StandardOutput.ReadToEndAsync();
+            var errors = start.StandardError.ReadToEnd();
             start.WaitForExit();
             if (start.ExitCode != 0)
-                throw new InvalidOperationException("stubs/start.sh failed: " + output);
-            return true;
-        });
+                throw new InvalidOperationException($"stubs/start.sh {argument} failed: {output.Result}{errors}");
+        }
 
         public static void EnsureStarted() => _ = Started.Value;
 

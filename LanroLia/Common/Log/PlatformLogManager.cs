@@ -62,6 +62,8 @@ namespace LanroLia.Common.Log
             };
             var console = new ConsoleTarget("console") { Layout = Layout };
 
+            // the web hosts' own request traces: warnings and errors only
+            config.AddRule(LogLevel.Trace, LogLevel.Info, new NullTarget("hosts"), "Microsoft.*", true);
             config.AddRule(LogLevel.Debug, LogLevel.Fatal, file);
             config.AddRule(LogLevel.Info, LogLevel.Fatal, console);
 

@@ -23,7 +23,8 @@ namespace MiveRel.vCenterPlugin.Tests.Rules
         public void Dispose()
         {
             PlatformDirectories.DataDirectory = _previousDataDir;
-            Directory.Delete(_dataDir, true);
+            if (Directory.Exists(_dataDir))
+                Directory.Delete(_dataDir, true);
         }
 
         private PlatformHost NewPlatform() => PlatformRunner.Build("rules", new[] { "--data-dir=" + _dataDir }, cfg => { });

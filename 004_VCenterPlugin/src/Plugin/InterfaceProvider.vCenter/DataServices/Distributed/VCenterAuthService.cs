@@ -95,7 +95,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
 
             try
             {
-                if (!vims.HasPrivilegesOn(VCenterPrivilegeSets.REGULAR_PRIVILEGES, new[] { vims.Api.ServiceContent.RootFolder }))
+                if (!vims.HasPrivilegesOn(VCenterPrivilegeSets.REGULAR_PRIVILEGES, vims.Api.ServiceContent.RootFolder))
                 {
                     _logger.Error("Session user '" + vims.UserName + "' has not all privileges needed");
                     return new VCenterSessionValidationResult
