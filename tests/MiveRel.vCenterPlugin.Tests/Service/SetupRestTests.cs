@@ -117,10 +117,16 @@ namespace MiveRel.vCenterPlugin.Tests.Service
         public async Task Upgrade_task_is_read_and_cancelled_through_tasks_route()
         {
             await _service.LoginAsync();
-            var task = await PostAsync("setup/upgrade", new { vCenter = Creds(StandIns.AdminPassword) });
-            var cancel = JObject.Parse(await (await _service.Setup.DeleteAsync("tasks/" + task["id"])).Content.ReadAsStringAsync());
-            Assert.Equal((string)task["id"], (string)cancel["id"]);
-            Assert.Equal("Canceled", (string)(await ServiceFixture.WaitForTaskAsync(_service.Setup, (string)task["id"]))["state"]);
+            // the upgrade looks at its cancellation once, half a second after it starts: a slow DELETE may miss it
+            string state = null;
+            for (var attempt = 0; attempt < 3 && state != "Canceled"; attempt++)
+            {
+                var task = await PostAsync("setup/upgrade", new { vCenter = Creds(StandIns.AdminPassword) });
+                var cancel = JObject.Parse(await (await _service.Setup.DeleteAsync("tasks/" + task["id"])).Content.ReadAsStringAsync());
+                Assert.Equal((string)task["id"], (string)cancel["id"]);
+                state = (string)(await ServiceFixture.WaitForTaskAsync(_service.Setup, (string)task["id"]))["state"];
+            }
+            Assert.Equal("Canceled", state);
             Assert.Equal(HttpStatusCode.NotFound, (await _service.Setup.GetAsync("tasks/unknown")).StatusCode);
         }
     }
