@@ -165,7 +165,8 @@ namespace MiveRel.vCenterPlugin.Tests.Service
         [Fact]
         public async Task Start_updates_the_registered_extension_and_prepare_for_upgrade_changes_the_root_state()
         {
-            ServiceFixture.Extensions().UpdateExtension(new VCenterExtensionDeploySettings { Id = ApplicationInfoService.ApplicationUID, Version = "1.0.0.1" });
+            _service.DeployPlugin("1.0.0.1");
+            Assert.Equal("1.0.0.1", ServiceFixture.Extensions().FindRegisteredPlugin(ApplicationInfoService.ApplicationUID).Version);
             _service.Restart();
             Assert.Equal("1.8.266.277", ServiceFixture.Extensions().FindRegisteredPlugin(ApplicationInfoService.ApplicationUID).Version);
 

@@ -90,7 +90,7 @@ namespace MiveRel.vCenterPlugin.Tests.Service
         /// The deploy that PluginSetupService.InstallPlugin does behind its licence check, for a new multi-appliance
         /// plugin (a registration that an earlier run left in the vCenter stand-in is taken away first).
         /// </summary>
-        public VCenterPluginDeployResult DeployPlugin()
+        public VCenterPluginDeployResult DeployPlugin(string version = null)
         {
             var extensions = Extensions();
             if (extensions.FindRegisteredPlugin(ApplicationInfoService.ApplicationUID) != null)
@@ -101,7 +101,7 @@ namespace MiveRel.vCenterPlugin.Tests.Service
                 Company = ApplicationInfoService.VendorName,
                 Description = ApplicationInfoService.ApplicationName,
                 Summary = ApplicationInfoService.ApplicationDescription,
-                Version = ApplicationInfoService.VersionFull,
+                Version = version ?? ApplicationInfoService.VersionFull,
                 PluginIp = PluginIp,
                 PluginCertThumbprint = "",
                 PluginManifestUrl = VCenterPluginUtils.GetPluginManifestUrlForMultiAppliance(PluginIp),

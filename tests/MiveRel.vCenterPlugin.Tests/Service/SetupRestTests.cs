@@ -62,8 +62,8 @@ namespace MiveRel.vCenterPlugin.Tests.Service
             var appliance = JObject.Parse(await _service.Setup.GetStringAsync("setup/applianceInfo"));
             Assert.Equal(File.ReadAllText("/etc/miverel/machine.uuid"), (string)appliance["id"]);
 
-            var validation = await PostAsync("setup/validatePluginIp", new { pluginIp = "127.0.0.10" });
-            Assert.NotNull(validation["status"]);
+            Assert.Equal(10, (int)(await PostAsync("setup/validatePluginIp", new { pluginIp = "127.0.0.10" }))["status"]); // IN_USE
+            Assert.Equal(13, (int)(await PostAsync("setup/validatePluginIp", new { pluginIp = "no-address" }))["status"]); // INVALID_ADDRESS
         }
 
         [Fact]
