@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Installs and starts every stand-in the service needs (root): the MiveRel appliance (appliance/start.sh: console
-# service :8100, licence manager :8200, scripts and files) and vCenter Server (vcenter/: https://127.0.0.2:443).
+# service :8100, licence manager :8200, scripts and files) and vCenter Server (vcenter/: https://127.0.0.2:443), whose
+# certificate this machine then trusts (update-ca-certificates), as the service checks vCenter's certificate.
 #   start.sh        start what is not running yet
 #   start.sh stop   stop them
 set -euo pipefail
@@ -31,7 +32,7 @@ dotnet build "$HERE/vcenter/VCenterStandIn.csproj" -nologo -v q -o "$RUN_DIR/bin
 nohup dotnet "$RUN_DIR/bin/VCenterStandIn.dll" >"$RUN_DIR/vcenter.log" 2>&1 &
 echo $! >"$RUN_DIR/vcenter.pid"
 for _ in $(seq 100); do
-    listening && { echo "vcenter: started (pid $(cat "$RUN_DIR/vcenter.pid")) on https://127.0.0.2:443, log $RUN_DIR/vcenter.log"; exit 0; }
+    listening && { update-ca-certificates >/dev/null; echo "vcenter: started (pid $(cat "$RUN_DIR/vcenter.pid")) on https://127.0.0.2:443, log $RUN_DIR/vcenter.log"; exit 0; }
     sleep 0.2
 done
 echo "vcenter: failed to start, log $RUN_DIR/vcenter.log:" >&2

@@ -4,7 +4,9 @@
 #       writes the plugin cluster certificate and key for IP, signed by the plugin CA (made once, then
 #       kept), at the paths PluginCertificateStore reads.
 #   generate_http_cert.py web -defaults_file F [-ipaddress IP]
-#       writes the self-signed web console certificate and key (used by start.sh when they are missing).
+#       writes the web console certificate and key, signed by the web console CA (made once, then kept; used by
+#       start.sh when they are missing).
+# A CA is written to /usr/local/share/ca-certificates, and update-ca-certificates makes the machine trust it.
 # F is an INI file with a [certificate] section: country, organization, organizational_unit,
 # ca_common_name, days, key_bits (see generate_plugin_certificate.conf).
 import argparse
@@ -13,6 +15,7 @@ import datetime
 import ipaddress
 import os
 import socket
+import subprocess
 import sys
 
 from cryptography import x509
@@ -27,6 +30,8 @@ PLUGIN_CERT = "/etc/ssl/certs/miverel/san_and_nas_web_server_plugin.crt"
 PLUGIN_KEY = "/etc/ssl/private/san_and_nas_web_server_plugin.key"
 PLUGIN_CA_CERT = "/usr/local/share/ca-certificates/miverel_ca_plugin.crt"
 PLUGIN_CA_KEY = "/etc/ssl/private/miverel_ca_plugin.key"
+WEB_CA_CERT = "/usr/local/share/ca-certificates/miverel_ca.crt"
+WEB_CA_KEY = "/etc/ssl/private/miverel_ca.key"
 
 
 def read_defaults(path):
@@ -93,11 +98,11 @@ def pem_key(key):
                              serialization.NoEncryption())
 
 
-def load_plugin_ca():
+def load_ca(cert_path, key_path):
     try:
-        with open(PLUGIN_CA_CERT, "rb") as f:
+        with open(cert_path, "rb") as f:
             cert = x509.load_pem_x509_certificate(f.read())
-        with open(PLUGIN_CA_KEY, "rb") as f:
+        with open(key_path, "rb") as f:
             key = serialization.load_pem_private_key(f.read(), password=None)
     except (OSError, ValueError):
         return None
@@ -106,17 +111,22 @@ def load_plugin_ca():
     return cert, key
 
 
+def ca(d, common_name, cert_path, key_path):
+    kept = load_ca(cert_path, key_path)
+    if kept is not None:
+        print(f"kept CA {cert_path}")
+        return kept
+    ca_key = new_key(d)
+    ca_name = subject(d, common_name)
+    ca_cert = build(d, ca_name, ca_key, ca_name, ca_key, True, None)
+    write(key_path, pem_key(ca_key), 0o600)
+    write(cert_path, pem_cert(ca_cert), 0o644)
+    subprocess.run(["update-ca-certificates"], check=True, stdout=subprocess.DEVNULL)
+    return ca_cert, ca_key
+
+
 def plugin(d, ip):
-    ca = load_plugin_ca()
-    if ca is None:
-        ca_key = new_key(d)
-        ca_name = subject(d, d["ca_common_name"])
-        ca_cert = build(d, ca_name, ca_key, ca_name, ca_key, True, None)
-        write(PLUGIN_CA_KEY, pem_key(ca_key), 0o600)
-        write(PLUGIN_CA_CERT, pem_cert(ca_cert), 0o644)
-    else:
-        ca_cert, ca_key = ca
-        print(f"kept plugin CA {PLUGIN_CA_CERT}")
+    ca_cert, ca_key = ca(d, d["ca_common_name"], PLUGIN_CA_CERT, PLUGIN_CA_KEY)
     key = new_key(d)
     cert = build(d, subject(d, str(ip)), key, ca_cert.subject, ca_key, False, [x509.IPAddress(ip)])
     write(PLUGIN_KEY, pem_key(key), 0o600)
@@ -128,9 +138,9 @@ def web(d, ip):
     sans = [x509.DNSName(host), x509.DNSName("localhost"), x509.IPAddress(ipaddress.ip_address("127.0.0.1"))]
     if ip is not None and ip != ipaddress.ip_address("127.0.0.1"):
         sans.append(x509.IPAddress(ip))
+    ca_cert, ca_key = ca(d, "MiveRel web console CA", WEB_CA_CERT, WEB_CA_KEY)
     key = new_key(d)
-    name = subject(d, host)
-    cert = build(d, name, key, name, key, False, sans)
+    cert = build(d, subject(d, host), key, ca_cert.subject, ca_key, False, sans)
     write(WEB_KEY, pem_key(key), 0o600)
     write(WEB_CERT, pem_cert(cert), 0o644)
 

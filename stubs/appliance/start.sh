@@ -73,11 +73,13 @@ if [[ ! -s /etc/miverel/machine.uuid ]]; then
 fi
 echo "machine uuid: $(cat /etc/miverel/machine.uuid)"
 
-# web console certificate (self-signed), as PluginCertificateStore reads it
-if [[ ! -s /etc/ssl/certs/miverel/san_and_nas_web_server.crt || ! -s /etc/ssl/private/san_and_nas_web_server.key ]]; then
+# web console certificate (signed by the web console CA that this machine trusts), as PluginCertificateStore reads it
+if [[ ! -s /etc/ssl/certs/miverel/san_and_nas_web_server.crt || ! -s /etc/ssl/private/san_and_nas_web_server.key ||
+      ! -s /usr/local/share/ca-certificates/miverel_ca.crt ]]; then
     /opt/miverel/miverel-network-tools/generate_http_cert.py web -defaults_file "$HERE/../../003_Source/generate_plugin_certificate.conf"
 fi
-echo "web console certificate: /etc/ssl/certs/miverel/san_and_nas_web_server.crt"
+update-ca-certificates >/dev/null 2>&1
+echo "web console certificate: /etc/ssl/certs/miverel/san_and_nas_web_server.crt, CAs in /usr/local/share/ca-certificates trusted"
 
 start_one console_service 8100
 start_one license_manager 8200

@@ -1,4 +1,5 @@
-// Stand-in for vCenter Server: an HTTPS server (self-signed certificate made at start) serving the REST paths the plugin
+// Stand-in for vCenter Server: an HTTPS server (self-signed certificate made at start and written to the machine's CA
+// folder, trusted once stubs/start.sh has run update-ca-certificates) serving the REST paths the plugin
 // calls (MiveRel.vCenter.Utils.VCenterUtils.REST) and the VIM operations the VMware.Vim stand-in sends
 // (POST /sdk/vim/{operation}). The inventory is read from inventory.json; sessions, clone tickets, extensions and storage
 // changes live in memory.
@@ -17,6 +18,7 @@ builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
 var url = new Uri(builder.Configuration["VCENTER_STANDIN_URL"] ?? "https://127.0.0.2:443");
 var inventoryPath = builder.Configuration["VCENTER_STANDIN_INVENTORY"] ?? Path.Combine(AppContext.BaseDirectory, "inventory.json");
 var certificate = MakeCertificate(url.Host);
+File.WriteAllText("/usr/local/share/ca-certificates/miverel-vcenter-standin.crt", certificate.ExportCertificatePem());
 builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Parse(url.Host), url.Port, listen => listen.UseHttps(certificate)));
 
 var app = builder.Build();

@@ -9,6 +9,7 @@ using MiveRel.vCenter.Utils.Sessions;
 using System.Collections.Specialized;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using VMware.Vim;
 using Version = System.Version;
@@ -144,7 +145,7 @@ public static class VCenterUtils
 						BaseUrl = new Uri(REST.Endpoint(ip)),
 						RemoteCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) =>
 						{
-							return true;
+							return sslPolicyErrors == SslPolicyErrors.None;
 						}
 					});
 
@@ -225,7 +226,7 @@ public static class VCenterUtils
 		{
 			VimClientImpl api = new()
 			{
-				IgnoreServerCertificateErrors = true
+				IgnoreServerCertificateErrors = false
 			};
 
 			implBinder?.Bind(api);

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Security;
 using System.Text;
 using RestSharp;
 using LanroLia.Common.Data.Model.Platform;
@@ -45,7 +46,7 @@ public sealed class VCenterRestSession : VCenterSession
                     new RestClientOptions()
                     {
                         BaseUrl = new Uri(VCenterUtils.REST.Endpoint(creds.Ip)),
-                        RemoteCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => true
+                        RemoteCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None
                     });
 
             RestResponse response = client.Execute(request);

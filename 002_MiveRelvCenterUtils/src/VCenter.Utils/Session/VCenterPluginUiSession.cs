@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Net.Security;
 using RestSharp;
 using LanroLia.Common.Data.Model.Platform;
 using LanroLia.Utils.Extensions;
@@ -55,7 +56,7 @@ namespace MiveRel.vCenter.Utils.Sessions
 							BaseUrl = new Uri(ApiGatewayUrl),
 							RemoteCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) =>
 							{
-								return true;
+								return sslPolicyErrors == SslPolicyErrors.None;
 							}
 						});
 

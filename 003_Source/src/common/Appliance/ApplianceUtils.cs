@@ -114,7 +114,7 @@ namespace MiveRel.vCenterPlugin.Common.Appliance
                         RemoteCertificateValidationCallback = delegate (object sender, X509Certificate? certificate,
                             X509Chain? chain, SslPolicyErrors sslPolicyErrors)
                         {
-                            return true;
+                            return sslPolicyErrors == SslPolicyErrors.None;
                         }
                     };
                     RestClient client = new RestClient(options);

@@ -168,7 +168,7 @@ namespace MiveRel.vCenterPlugin.Common.Utils
             {
                 RemoteCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) =>
                 {
-                    return true;
+                    return sslPolicyErrors == SslPolicyErrors.None;
                 },
                 ClientCertificates = new X509CertificateCollection { useCert },
             }, null, serializerConfig => serializerConfig.UseNewtonsoftJson(), true);
@@ -191,7 +191,7 @@ namespace MiveRel.vCenterPlugin.Common.Utils
             {
                 RemoteCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) =>
                 {
-                    return true;
+                    return sslPolicyErrors == SslPolicyErrors.None;
                 },
                 ClientCertificates = new X509CertificateCollection { useCert }
             }, null, serializerConfig => serializerConfig.UseNewtonsoftJson(), true);
@@ -214,7 +214,7 @@ namespace MiveRel.vCenterPlugin.Common.Utils
             {
                 RemoteCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) =>
                 {
-                    return true;
+                    return sslPolicyErrors == SslPolicyErrors.None;
                 },
                 ClientCertificates = new X509CertificateCollection { useCert }
             }, null, serializerConfig => serializerConfig.UseNewtonsoftJson(), true);
