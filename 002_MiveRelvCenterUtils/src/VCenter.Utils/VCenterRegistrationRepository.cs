@@ -79,6 +79,7 @@ public static class VCenterRegistrationRepository
             {
                 Log.Error($"Encrypt data failed. Error: {e.Message}");
                 Log.Debug($"StackTrace: {e.StackTrace}");
+                throw;
             }
 
             DtoNamedParameter dbInfo = new DtoNamedParameter(Plugin_OBJ_ID, JsonSerializationHelper.ToJson(info));

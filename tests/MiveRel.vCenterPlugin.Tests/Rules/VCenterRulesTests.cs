@@ -113,6 +113,23 @@ namespace MiveRel.vCenterPlugin.Tests.Rules
         }
 
         [Fact]
+        public void Appliance_with_the_plugin_thumbprint_is_found_and_unbound_while_the_manifest_server_stays()
+        {
+            var appliance = Appliance("uid-a", "127.0.0.3");
+            appliance.CertThumbprint = "PL:UG"; // a single appliance plugin is registered with the appliance's certificate
+            _ext.RegisterExtension(Plugin(appliance));
+
+            var update = new VCenterApplianceInfo { Name = "VSA A2" };
+            Assert.True(_ext.UpdateAppliance(PluginId, new VCenterApplianceBindSettings { CertThumbprint = "PL:UG" }, ref update));
+            Assert.Equal("VSA A2", Assert.Single(_ext.GetRegisteredAppliances(PluginId)).Name);
+
+            _ext.UnbindAppliances(PluginId, new[] { new VCenterApplianceBindSettings { CertThumbprint = "PL:UG" } });
+            Assert.Null(_ext.GetRegisteredAppliances(PluginId));
+            var manifest = Assert.Single(_ext.FindExtension(PluginId).Extension.Server);
+            Assert.Equal((VCenterExtensionUtils.MANIFEST_SERVER_TYPE, "PL:UG"), (manifest.Type, manifest.ServerThumbprint));
+        }
+
+        [Fact]
         public void Plugin_without_appliances_is_single_appliance_and_updates_follow_the_rules()
         {
             _ext.RegisterExtension(Plugin());

@@ -109,7 +109,7 @@ namespace MiveRel.vCenter.Utils
             var vCenterVersion = VCENTER_MIN_VER;
             try
             {
-                vCenterVersion = VCenterUtils.GetVCenterInfo(vCenterIpOrDns, login, pass)?.Version;
+                vCenterVersion = VCenterUtils.GetVCenterInfo(vCenterIpOrDns, login, pass)?.Version ?? VCENTER_MIN_VER;
             }
             catch
             {
@@ -426,7 +426,7 @@ namespace MiveRel.vCenter.Utils
                                            $"Plugin not found [plugin_id:'{pluginId}']");
             }
 
-            if (applianceSettings.Count == vimExt.Extension.Server.Length - 1)
+            if (vimExt.Extension.Server.Length <= 1)
             {
                 Log.Warn("*** There are no appliances to be removed. Only one server item 'MANIFEST_SERVER' is registered");
                 Log.Info("<== Unbind ignored");
@@ -434,8 +434,9 @@ namespace MiveRel.vCenter.Utils
             }
             var servers = vimExt.Extension.Server.ToList();
 
+            // first server is a manifest. Always leave it
             var lookup = ExtensionServerLookupStrategy.Build(applianceSettings);
-            var removed = servers.Where(lookup.Comparer);
+            var removed = servers.Skip(1).Where(lookup.Comparer);
 
             if (removed.Count() != applianceSettings.Count)
             {
@@ -444,7 +445,7 @@ namespace MiveRel.vCenter.Utils
                          + removed.ToLogMessage());
             }
 
-            servers.RemoveAll(lookup.Predicate);
+            servers.RemoveAll(srv => srv != servers[0] && lookup.Predicate(srv));
             try
             {
                 var srvArray = servers.ToArray();
@@ -902,7 +903,8 @@ namespace MiveRel.vCenter.Utils
 
             Log.Info($"Lookup extension server by settings: " + applSettings.ToLogMessage() + "]");
 
-            var result = servers.FirstOrDefault(srvInfo => lookupStrategy.Execute(in srvInfo));
+            // first server is a manifest, not an appliance
+            var result = servers.Skip(1).FirstOrDefault(srvInfo => lookupStrategy.Execute(in srvInfo));
 
             Log.Info($"Found server: " + (result?.ToLogMessage() ?? "none"));
 
