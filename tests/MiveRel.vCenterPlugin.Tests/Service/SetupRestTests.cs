@@ -62,8 +62,8 @@ namespace MiveRel.vCenterPlugin.Tests.Service
             var appliance = JObject.Parse(await _service.Setup.GetStringAsync("setup/applianceInfo"));
             Assert.Equal(File.ReadAllText("/etc/miverel/machine.uuid"), (string)appliance["id"]);
 
-            Assert.Equal(10, (int)(await PostAsync("setup/validatePluginIp", new { pluginIp = "127.0.0.10" }))["status"]); // IN_USE
-            Assert.Equal(13, (int)(await PostAsync("setup/validatePluginIp", new { pluginIp = "no-address" }))["status"]); // INVALID_ADDRESS
+            Assert.Equal("IN_USE", (string)(await PostAsync("setup/validatePluginIp", new { pluginIp = "127.0.0.10" }))["status"]);
+            Assert.Equal("INVALID_ADDRESS", (string)(await PostAsync("setup/validatePluginIp", new { pluginIp = "no-address" }))["status"]);
         }
 
         [Fact]
@@ -103,6 +103,7 @@ namespace MiveRel.vCenterPlugin.Tests.Service
 
             var installed = await PostAsync("setup/checkPluginInstalled", Creds(StandIns.AdminPassword));
             Assert.Equal(ApplicationInfoService.ApplicationUID, (string)installed["id"]);
+            Assert.Equal("READY", (string)installed["appliances"][0]["state"]);
 
             var removal = JObject.Parse(await (await _service.Setup.PostAsync("setup/remove", null)).Content.ReadAsStringAsync());
             for (var i = 0; i < 60 && new VCenterConfigurationProvider(_service.Platform).GetConfiguration().IsConfigured; i++)

@@ -1,7 +1,7 @@
 using LanroLia.Common.DTO.Platform;
 
 using System.Net.Http;
-using System.Text.Json.Serialization;
+using Newtonsoft.Json;
 
 namespace MiveRel.vCenterPlugin.Setup.Rest.Models;
 

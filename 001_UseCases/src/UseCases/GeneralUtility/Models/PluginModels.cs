@@ -91,6 +91,7 @@ public class PluginInfo : ModelObject
 [DataContract]
 public class PluginProductDependencies
 {
+    [DataMember(Name = "dependencies")]
     public List<ProductInfo> Dependencies { get; set; }
 }
 

@@ -3,7 +3,7 @@ using Newtonsoft.Json.Converters;
 using LanroLia.Common.Data.Model;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using System.Text.Json.Serialization;
+using Newtonsoft.Json;
 
 namespace MiveRel.vCenterPlugin.InterfaceProvider.Rest.Models;
 

@@ -1,5 +1,5 @@
 using Newtonsoft.Json.Converters;
-using System.Text.Json.Serialization;
+using Newtonsoft.Json;
 
 namespace MiveRel.vCenter.Utils.Models
 {

@@ -1,5 +1,5 @@
 using System.Runtime.Serialization;
-using System.Text.Json.Serialization;
+using Newtonsoft.Json;
 using MiveRel.vCenterPlugin.Setup.Rest.DTO;
 
 namespace MiveRel.vCenterPlugin.Setup.Rest.Models
