@@ -337,7 +337,7 @@ namespace LanroLia.Platform.VMware.vCenter
                 
                 Task.Delay(10000).Wait();
                 
-                operation.Report(20);
+                operation?.Report(20);
                 
                 if (cancelToken.IsCancellationRequested)
                 {
@@ -363,7 +363,7 @@ namespace LanroLia.Platform.VMware.vCenter
                 
                 Task.Delay(3000).Wait();
                 
-                operation.Completed();
+                operation?.Completed();
                 
                 progress?.Completed("Installation finished");
                 
@@ -428,7 +428,7 @@ namespace LanroLia.Platform.VMware.vCenter
                 
                 Task.Delay(5000).Wait();
                 
-                operation.Report(20);
+                operation?.Report(20);
                 
                 if (cancelToken.IsCancellationRequested)
                 {
@@ -505,7 +505,7 @@ namespace LanroLia.Platform.VMware.vCenter
                 
                 Task.Delay(3000).Wait();
                 
-                operation.Completed();
+                operation?.Completed();
                 
                 var id = GetVCenterGUIDAsync(vCenterCreds).Result;
                 var result = VCenterRegistrationRepository.Save(new DtoPluginRegistrationInfo
@@ -567,7 +567,7 @@ namespace LanroLia.Platform.VMware.vCenter
                 
                 Task.Delay(10000).Wait();
                 
-                operation.Report(20);
+                operation?.Report(20);
                 
                 if (cancelToken.IsCancellationRequested)
                 {
@@ -588,7 +588,7 @@ namespace LanroLia.Platform.VMware.vCenter
                 
                 Task.Delay(3000).Wait();
                 
-                operation.Completed();
+                operation?.Completed();
 
                 Log?.Info("[Install][Finished] Plugin installation finished");
                 progress?.Completed("Installation finished");
@@ -652,7 +652,7 @@ namespace LanroLia.Platform.VMware.vCenter
                 
                 Task.Delay(5000).Wait();
                 
-                operation.Report(20);
+                operation?.Report(20);
                 
                 if (cancelToken.IsCancellationRequested)
                 {
@@ -726,7 +726,7 @@ namespace LanroLia.Platform.VMware.vCenter
                     Log?.Warn("[UnInstall] Failed to remove plugin setup data from DB.");
                 }
                 
-                operation.Completed();
+                operation?.Completed();
             }
             catch (Exception e)
             {
@@ -771,7 +771,7 @@ namespace LanroLia.Platform.VMware.vCenter
                 
                 Task.Delay(10000).Wait();
                 
-                operation.Report(20);
+                operation?.Report(20);
                 
                 if (cancelToken.IsCancellationRequested)
                 {
@@ -792,7 +792,7 @@ namespace LanroLia.Platform.VMware.vCenter
                 
                 Task.Delay(3000).Wait();
                 
-                operation.Completed();
+                operation?.Completed();
 
                 Log?.Info("[Install][Finished] Plugin installation finished");
                 progress?.Completed("Installation finished");
@@ -853,7 +853,7 @@ namespace LanroLia.Platform.VMware.vCenter
 
                 Task.Delay(5000).Wait();
                 
-                operation.Report(40);
+                operation?.Report(40);
                 
                 if (cancelToken.IsCancellationRequested)
                 {
@@ -921,7 +921,7 @@ namespace LanroLia.Platform.VMware.vCenter
                 commandString = VCenterCommandStringBuilder.BuildScriptDeployExecutionString(
                     GetScriptFullPath(pathScript), vCenterCreds, applianceEndpoint, pluginInfo);
 
-                operation.Report(40);
+                operation?.Report(40);
                 
                 Log?.Info("[Install][Prepare] Script execution string: " + RegexHelper.MaskCommandLineField(commandString, "password", "***"));
                 Log?.Info("[Install][Prepare] Script working directory : " + pathScript);

@@ -51,7 +51,10 @@ public static class VCenterPluginSetupService
     /// Logger instance
     /// </summary>
     private static readonly ILogger Log = PlatformLogManager.GetDefaultLogger("SetupService");
-    private static Cache<VCenterCredentials, string> _cachedRestSessions = null;
+    private static Cache<VCenterCredentials, string> _cachedRestSessions = new CacheBuilder<VCenterCredentials, string>()
+        .ExpireAfterAccess(TimeSpan.FromMinutes(2))
+        .SetRemovalHandler(new VCenterPluginService.VCenterSessionCacheRemover())
+        .Build(new VCenterPluginService.VCenterSessionCacheLoader());
 
     /// <summary>
     /// Cache that maps vCenter REST session id to vCenter credentials (_id, username) 

@@ -544,6 +544,7 @@ namespace MiveRel.vCenterPlugin.Setup.Rest.DataServices.Distributed {
                         PingReply reply = ping.Send(ipAddress, (int)TimeSpan.FromSeconds(15).TotalMilliseconds);
                         if(reply.Status == IPStatus.TimedOut) {
                             result.Status = PluginInterfaceValidationStatus.VALID;
+                            result.ValidIpAddress = ipAddress.ToString();
                         }
                     } while (--attempts > 0 && result.Status == PluginInterfaceValidationStatus.IN_USE);
                 }
