@@ -302,6 +302,7 @@ namespace MiveRel.vCenterPlugin.Service
             catch (Exception e)
             {
                 Console.WriteLine($"Failed to start {AppName}. Error ('{e.Message ?? string.Empty}')");
+                Environment.ExitCode = 1;
             }
         }
     }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using MiveRel.vCenter.Utils;
@@ -169,6 +170,14 @@ namespace MiveRel.vCenterPlugin.Tests.Service
             Assert.Equal("1.0.0.1", ServiceFixture.Extensions().FindRegisteredPlugin(ApplicationInfoService.ApplicationUID).Version);
             _service.Restart();
             Assert.Equal("1.8.266.277", ServiceFixture.Extensions().FindRegisteredPlugin(ApplicationInfoService.ApplicationUID).Version);
+
+            // a second service finds the ports taken: its start fails, and the process says so by its exit code
+            using var second = Process.Start(new ProcessStartInfo("dotnet",
+                $"{typeof(MiveRel.vCenterPlugin.Service.Program).Assembly.Location} --data-dir={Directory.CreateTempSubdirectory("vcp-second").FullName}")
+            { RedirectStandardOutput = true });
+            Assert.Contains("Failed to start", second.StandardOutput.ReadToEnd());
+            second.WaitForExit();
+            Assert.Equal(1, second.ExitCode);
 
             Assert.Equal("Running", (string)(await JsonAsync(HttpMethod.Get, ""))["appliance"]["applianceState"]);
             Assert.Equal(HttpStatusCode.OK, (await SendAsync(HttpMethod.Post, "prepareForUpgrade")).StatusCode);
