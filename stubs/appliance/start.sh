@@ -76,7 +76,7 @@ echo "machine uuid: $(cat /etc/miverel/machine.uuid)"
 # web console certificate (signed by the web console CA that this machine trusts), as PluginCertificateStore reads it
 if [[ ! -s /etc/ssl/certs/miverel/san_and_nas_web_server.crt || ! -s /etc/ssl/private/san_and_nas_web_server.key ||
       ! -s /usr/local/share/ca-certificates/miverel_ca.crt ]]; then
-    /opt/miverel/miverel-network-tools/generate_http_cert.py web -defaults_file "$HERE/../../003_Source/generate_plugin_certificate.conf"
+    /opt/miverel/miverel-network-tools/generate_http_cert.py web -defaults_file "$HERE/../../src/MiveRel.vCenterPlugin.Common/generate_plugin_certificate.conf"
 fi
 update-ca-certificates >/dev/null 2>&1
 echo "web console certificate: /etc/ssl/certs/miverel/san_and_nas_web_server.crt, CAs in /usr/local/share/ca-certificates trusted"
