@@ -23,7 +23,7 @@ public enum GeneralLicenseType
 public enum OperationStatus
 {
     [EnumMember(Value = "success")]
-    Sucess,
+    Success,
     [EnumMember(Value = "failed")]
     Failed
 }

@@ -14,7 +14,7 @@ public class ApplianceChanges
     public bool TimeZoneChanged { get; set; }
 
     [DataMember(Name = "managementInterface")]
-    public bool ManagementInterface { get; set; }
+    public bool ManagementInterfaceChanged { get; set; }
 }
 
 public class VCenterUser
