@@ -150,29 +150,29 @@ public sealed class VCenterApiSession : VCenterSession
     }
 
     public static VCenterApiSession ConnectByPluginUiSession(VimClient vCenterApi, 
-                                                VCenterPluginUiSession vCenterPluginUiSessionsession)
+                                                VCenterPluginUiSession pluginUiSession)
     {
-        _logger.Info($"Login to vCenter using plugin UI session '{vCenterPluginUiSessionsession.PluginApiSessionId}'");
+        _logger.Info($"Login to vCenter using plugin UI session '{pluginUiSession.PluginApiSessionId}'");
         
         try
         {
-            _logger.Info($"Acquire ticket for plugin UI session '{vCenterPluginUiSessionsession.PluginApiSessionId}'");
-            String sessionTicket = vCenterPluginUiSessionsession.GetSessionTicket();
+            _logger.Info($"Acquire ticket for plugin UI session '{pluginUiSession.PluginApiSessionId}'");
+            String sessionTicket = pluginUiSession.GetSessionTicket();
             
-            _logger.Info($"Clone plugin UI session '{vCenterPluginUiSessionsession.PluginApiSessionId}' " +
+            _logger.Info($"Clone plugin UI session '{pluginUiSession.PluginApiSessionId}' " +
                             $"using ticket '{sessionTicket.Substring(0, 5)}XXX'");
 
             SessionManager sessionManager = new SessionManager(vCenterApi, vCenterApi.ServiceContent.SessionManager);
             UserSession userSession = sessionManager.CloneSession(sessionTicket);
 
-            _logger.Info($"Login using plugin UI session '{vCenterPluginUiSessionsession.PluginApiSessionId}' " + 
+            _logger.Info($"Login using plugin UI session '{pluginUiSession.PluginApiSessionId}' " + 
                          $"has been completed for user '{userSession.UserName}'");
             return new VCenterApiSession(vCenterApi, userSession);
         }
         catch (Exception exception)
         {
             _logger.Warn($"Failed to login to vCenter using plugin UI session " + 
-                         $"'{vCenterPluginUiSessionsession.PluginApiSessionId}'! Error ('{exception.Message}')");
+                         $"'{pluginUiSession.PluginApiSessionId}'! Error ('{exception.Message}')");
             
             vCenterApi?.Dispose();
             throw;
@@ -180,24 +180,24 @@ public sealed class VCenterApiSession : VCenterSession
     }
 
     public static VCenterApiSession ConnectByPluginUiSession(String addr, 
-                                                VCenterPluginUiSession vCenterPluginUiSessionsession,
+                                                VCenterPluginUiSession pluginUiSession,
                                                 VCenterUtils.VimClientImplBinder vimClientCfg = null)
     {
-        _logger.Info($"Connect to vCenter '{addr}' using plugin UI session '{vCenterPluginUiSessionsession.PluginApiSessionId}'");
+        _logger.Info($"Connect to vCenter '{addr}' using plugin UI session '{pluginUiSession.PluginApiSessionId}'");
         
         VimClient api = VCenterUtils.ConnectVCenter(addr, vimClientCfg);
         
         try
         {
-            _logger.Info($"Clone plugin UI session '{vCenterPluginUiSessionsession.PluginApiSessionId}'");
+            _logger.Info($"Clone plugin UI session '{pluginUiSession.PluginApiSessionId}'");
             SessionManager sessionManager = new SessionManager(api, api.ServiceContent.SessionManager);
 
-            return new VCenterApiSession(api, sessionManager.CloneSession(vCenterPluginUiSessionsession.GetSessionTicket()));
+            return new VCenterApiSession(api, sessionManager.CloneSession(pluginUiSession.GetSessionTicket()));
         }
         catch (Exception exception)
         {
             _logger.Warn($"Failed to connect to vCenter '{addr}' using plugin UI session " + 
-                         $"'{vCenterPluginUiSessionsession.PluginApiSessionId}'! Error ('{exception.Message}')");
+                         $"'{pluginUiSession.PluginApiSessionId}'! Error ('{exception.Message}')");
             
             api?.Dispose();
             throw;
