@@ -22,7 +22,7 @@ namespace MiveRel.vCenter.Utils {
         return new VCenterConfiguration();
       }
 
-      var retVal = new VCenterConfiguration() {
+      return new VCenterConfiguration() {
         GUID = info.VCenterGUID,
         Host = info.VCenterPreferFqdn ? info.VCenterFQDN : info.VCenterIP,
         Authentication = new VCenterConfiguration.VCenterAuth() {
@@ -31,8 +31,6 @@ namespace MiveRel.vCenter.Utils {
         },
         CertThumbprint = info.VCenterThumbprint
       };
-
-      return retVal;
     }
 
     public bool RemoveConfiguration() {

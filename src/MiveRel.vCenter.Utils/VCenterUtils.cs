@@ -288,11 +288,11 @@ public static class VCenterUtils
 				String clusterId = idElements.ElementAt(3);
 				String parentObjId = idElements.ElementAt(4);
 
-				NameValueCollection vinetParameters = new NameValueCollection();
-				vinetParameters.Add("parent", parentObjId);
+				NameValueCollection filter = new NameValueCollection();
+				filter.Add("parent", parentObjId);
 
 				client.FindEntityViews(typeof(HostSystem), null, null, null);
-				client.FindEntityViews(typeof(HostSystem), null, vinetParameters, null);
+				client.FindEntityViews(typeof(HostSystem), null, filter, null);
 
 				#endregion
 			}
