@@ -340,11 +340,11 @@ namespace MiveRel.vCenter.Utils
             // plugin has been registered and some appliances are bound
             if (registeredAppliances != null && registeredAppliances.Count > 0)
             {
-                var lEntry = LookupExtensionServer(vimExt.Extension.Server, applianceSettings);
-                if (lEntry != null)
+                var boundServer = LookupExtensionServer(vimExt.Extension.Server, applianceSettings);
+                if (boundServer != null)
                 {
                     throw new VCenterException(ErrorModel.ErrorCodeEnum.OBJECT_ALREADY_EXIST,
-                                               $"Appliance already bound [" + lEntry.ToLogMessage() + "]");
+                                               $"Appliance already bound [" + boundServer.ToLogMessage() + "]");
                 }
             }
 
@@ -461,9 +461,7 @@ namespace MiveRel.vCenter.Utils
                 else
                 {
                     Log.Info("Appliances are registered after Only one server item 'MANIFEST_SERVER' is still registered after appliances have been removed. There is no registered appliances!!");
-                    srvArray.Skip(1);
                 }
-                var result = servers.ToArray();
             }
             catch (Exception ex)
             {
@@ -604,8 +602,8 @@ namespace MiveRel.vCenter.Utils
 
             // primary server data
             pluginInfo.Thumbprint = primary.ServerThumbprint;
-            var builder = new Uri(primary.Url);
-            pluginInfo.PluginIp = builder.Host;
+            var primaryUri = new Uri(primary.Url);
+            pluginInfo.PluginIp = primaryUri.Host;
 
             // check registered appliances
             if (pluginInfo.IsMultiApplianceSupport)
@@ -637,8 +635,8 @@ namespace MiveRel.vCenter.Utils
             {
                 Log.Warn($"Registered plugin instance is not registered as a multi-appliance! Single appliance will be generated");
 
-                var applianceBuilder = new Uri(vimExt.Client[0].Url);
-                var plApplianceIp = applianceBuilder.Host;
+                var clientUri = new Uri(vimExt.Client[0].Url);
+                var plApplianceIp = clientUri.Host;
 
                 pluginInfo.Appliances = new VCenterApplianceInfo[]
                 {
