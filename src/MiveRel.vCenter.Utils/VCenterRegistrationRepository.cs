@@ -13,7 +13,7 @@ public static class VCenterRegistrationRepository
 {
     #region LOCAL_CONSTANTS
 
-    private const String Plugin_OBJ_ID = "plugin.setup.info";
+    private const String PLUGIN_OBJ_ID = "plugin.setup.info";
 
     private static readonly SecureData secureData = new SecureData().EnsureCreated();
 
@@ -32,7 +32,7 @@ public static class VCenterRegistrationRepository
                 throw new Exception("No storage provided");
             }
 
-            DtoNamedParameter info = db.LoadObject<DtoNamedParameter>(Plugin_OBJ_ID);
+            DtoNamedParameter info = db.LoadObject<DtoNamedParameter>(PLUGIN_OBJ_ID);
             if (info?.Value != null)
             {
                 DtoPluginRegistrationInfo regInfo = JsonSerializationHelper.FromJson<DtoPluginRegistrationInfo>(info.Value);
@@ -82,7 +82,7 @@ public static class VCenterRegistrationRepository
                 throw;
             }
 
-            DtoNamedParameter dbInfo = new DtoNamedParameter(Plugin_OBJ_ID, JsonSerializationHelper.ToJson(info));
+            DtoNamedParameter dbInfo = new DtoNamedParameter(PLUGIN_OBJ_ID, JsonSerializationHelper.ToJson(info));
             db.SaveObject(dbInfo);
 
             return true;
@@ -106,7 +106,7 @@ public static class VCenterRegistrationRepository
                 throw new Exception("No storage provided");
             }
 
-            db.RemoveObject<DtoNamedParameter>(Plugin_OBJ_ID);
+            db.RemoveObject<DtoNamedParameter>(PLUGIN_OBJ_ID);
 
             return true;
         }
