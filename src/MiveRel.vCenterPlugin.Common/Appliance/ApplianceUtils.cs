@@ -245,7 +245,7 @@ namespace MiveRel.vCenterPlugin.Common.Appliance
             }
             while (--askApplianceAttempt > 0 && result == null);
 
-            return result?.Status == OperationStatus.Sucess ? true : false;
+            return result?.Status == OperationStatus.Success;
         }
 
         public static LicenseServiceInfo? GetApplianceLicense()
@@ -287,7 +287,7 @@ namespace MiveRel.vCenterPlugin.Common.Appliance
             if (env == null)
                 return false;
 
-            return env.State == ServiceState.Ok ? true : false;
+            return env.State == ServiceState.Ok;
         }
 
         public static string? GetApplianceServiceVersion()

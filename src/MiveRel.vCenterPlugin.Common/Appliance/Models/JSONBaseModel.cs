@@ -17,7 +17,7 @@ namespace MiveRel.vCenterPlugin.Common.Appliance.Models
     public enum OperationStatus
     {
         [EnumMember(Value = "success")]
-        Sucess,
+        Success,
 
         [EnumMember(Value = "failed")]
         Failed
