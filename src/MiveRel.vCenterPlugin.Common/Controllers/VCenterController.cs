@@ -109,7 +109,7 @@ namespace MiveRel.vCenterPlugin.Common.Controllers
                               "' ended");
         }
 
-        protected virtual IActionResult LogRouteStart(StatusCodeResult result, string add_on = null)
+        protected virtual IActionResult LogRouteEnd(StatusCodeResult result, string add_on = null)
         {
             LogRouteEnd(add_on ?? $"Status : '{result.StatusCode}'");
 
