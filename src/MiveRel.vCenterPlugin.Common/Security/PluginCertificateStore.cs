@@ -30,14 +30,14 @@ public class PluginCertificateStore
 
     #endregion
     
-    private readonly CertificatesOptions _cerOptions;
+    private readonly CertificatesOptions _certOptions;
 
     /// <summary>
     /// generates backup file path 
     /// </summary>
     /// <param name="filePath">File path</param>
     /// <returns>Backup file path</returns>
-    private static string BACKUP(string filePath)
+    private static string BackupPath(string filePath)
     {
         return filePath + ".bkp";
     }
@@ -61,12 +61,12 @@ public class PluginCertificateStore
         };
     }
 
-    public CertificatesOptions Options => _cerOptions;
+    public CertificatesOptions Options => _certOptions;
     
 
     public PluginCertificateStore(CertificatesOptions? certOptions = null)
     {
-        _cerOptions = certOptions ?? GetDefaultCertificatesOptions();
+        _certOptions = certOptions ?? GetDefaultCertificatesOptions();
     }
 
     
@@ -112,22 +112,22 @@ public class PluginCertificateStore
 
     public PemCertificate? GetClusterCertificate()
     {
-        return LoadPemCertificate(_cerOptions.ClusterCertPath, _cerOptions.ClusterPrivateKeyPath);
+        return LoadPemCertificate(_certOptions.ClusterCertPath, _certOptions.ClusterPrivateKeyPath);
     }
 
     public PemCertificate? GetHttpsCertificate()
     {
-        return LoadPemCertificate(_cerOptions.HttpsCertPath, _cerOptions.HttpsPrivateKeyPath);
+        return LoadPemCertificate(_certOptions.HttpsCertPath, _certOptions.HttpsPrivateKeyPath);
     }
 
     public PemCertificate? GetHttpsCACertificate()
     {
-        return LoadPemCertificate(_cerOptions.HttpsCACertPath, _cerOptions.HttpsCAPrivateKeyPath);
+        return LoadPemCertificate(_certOptions.HttpsCACertPath, _certOptions.HttpsCAPrivateKeyPath);
     }
 
     public PemCertificate? GetClusterCertificateCA()
     {
-        return LoadPemCertificate(_cerOptions.ClusterCertCAPath, _cerOptions.ClusterPrivateKeyCAPath);
+        return LoadPemCertificate(_certOptions.ClusterCertCAPath, _certOptions.ClusterPrivateKeyCAPath);
     }
 
     /// <summary>
@@ -139,17 +139,17 @@ public class PluginCertificateStore
     public void UpdateClusterCertificate(PemCertificate newCert, PemCertificate newCertCA)
     {
         bool success = false;
-        string backupCertPath = BACKUP(_cerOptions.ClusterCertPath);
-        string backupKeyPath  = BACKUP(_cerOptions.ClusterPrivateKeyPath);
-        string backupCA_CertPath = BACKUP(_cerOptions.ClusterCertCAPath);
-        string backupCA_KeyPath  = BACKUP(_cerOptions.ClusterPrivateKeyCAPath);
+        string backupCertPath = BackupPath(_certOptions.ClusterCertPath);
+        string backupKeyPath  = BackupPath(_certOptions.ClusterPrivateKeyPath);
+        string backupCA_CertPath = BackupPath(_certOptions.ClusterCertCAPath);
+        string backupCA_KeyPath  = BackupPath(_certOptions.ClusterPrivateKeyCAPath);
 
-        if (File.Exists(_cerOptions.ClusterCertPath) && File.Exists(_cerOptions.ClusterPrivateKeyPath))
+        if (File.Exists(_certOptions.ClusterCertPath) && File.Exists(_certOptions.ClusterPrivateKeyPath))
         {
-            success = FileUtils.FileCopySilent(_cerOptions.ClusterCertPath, backupCertPath) &&
-                      FileUtils.FileCopySilent(_cerOptions.ClusterPrivateKeyPath, backupKeyPath) &&
-                      FileUtils.FileCopySilent(_cerOptions.ClusterCertCAPath, backupCA_CertPath) &&
-                      FileUtils.FileCopySilent(_cerOptions.ClusterPrivateKeyCAPath, backupCA_KeyPath);
+            success = FileUtils.FileCopySilent(_certOptions.ClusterCertPath, backupCertPath) &&
+                      FileUtils.FileCopySilent(_certOptions.ClusterPrivateKeyPath, backupKeyPath) &&
+                      FileUtils.FileCopySilent(_certOptions.ClusterCertCAPath, backupCA_CertPath) &&
+                      FileUtils.FileCopySilent(_certOptions.ClusterPrivateKeyCAPath, backupCA_KeyPath);
             
             // create backup
             
@@ -164,10 +164,10 @@ public class PluginCertificateStore
             // first create and write new cert and new key
             try
             {
-                File.WriteAllBytes(_cerOptions.ClusterCertPath, newCert.CertificatePemBytes);
-                File.WriteAllBytes(_cerOptions.ClusterPrivateKeyPath, newCert.PrivateKeyPemBytes);
-                File.WriteAllBytes(_cerOptions.ClusterCertCAPath, newCertCA.CertificatePemBytes);
-                File.WriteAllBytes(_cerOptions.ClusterPrivateKeyCAPath, newCertCA.PrivateKeyPemBytes);
+                File.WriteAllBytes(_certOptions.ClusterCertPath, newCert.CertificatePemBytes);
+                File.WriteAllBytes(_certOptions.ClusterPrivateKeyPath, newCert.PrivateKeyPemBytes);
+                File.WriteAllBytes(_certOptions.ClusterCertCAPath, newCertCA.CertificatePemBytes);
+                File.WriteAllBytes(_certOptions.ClusterPrivateKeyCAPath, newCertCA.PrivateKeyPemBytes);
             }
             catch (Exception ex_save)
             {
@@ -178,12 +178,12 @@ public class PluginCertificateStore
             {
                 // try to load newly created cert and key
                 using (X509Certificate2.CreateFromPemFile(
-                    _cerOptions.ClusterCertPath,
-                    _cerOptions.ClusterPrivateKeyPath))
+                    _certOptions.ClusterCertPath,
+                    _certOptions.ClusterPrivateKeyPath))
                 {
                     using (X509Certificate2.CreateFromPemFile(
-                        _cerOptions.ClusterCertCAPath,
-                        _cerOptions.ClusterPrivateKeyCAPath))
+                        _certOptions.ClusterCertCAPath,
+                        _certOptions.ClusterPrivateKeyCAPath))
                     { }
                 }
             }
@@ -207,10 +207,10 @@ public class PluginCertificateStore
             if (success)
             {
                 // restore
-                FileUtils.FileCopySilent(backupKeyPath, _cerOptions.ClusterPrivateKeyPath);
-                FileUtils.FileCopySilent(backupCertPath, _cerOptions.ClusterCertPath);
-                FileUtils.FileCopySilent(backupCA_KeyPath, _cerOptions.ClusterPrivateKeyCAPath);
-                FileUtils.FileCopySilent(backupCA_CertPath, _cerOptions.ClusterCertCAPath);
+                FileUtils.FileCopySilent(backupKeyPath, _certOptions.ClusterPrivateKeyPath);
+                FileUtils.FileCopySilent(backupCertPath, _certOptions.ClusterCertPath);
+                FileUtils.FileCopySilent(backupCA_KeyPath, _certOptions.ClusterPrivateKeyCAPath);
+                FileUtils.FileCopySilent(backupCA_CertPath, _certOptions.ClusterCertCAPath);
             }
 
             throw;
