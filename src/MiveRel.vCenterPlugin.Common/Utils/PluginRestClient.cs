@@ -24,7 +24,7 @@ namespace MiveRel.vCenterPlugin.Common.Utils
         {
             if (response == null) return null;
 
-            var ex = response.ErrorException?.InnerException ?? ((RestResponseBase)response)?.ErrorException;
+            var ex = response.ErrorException?.InnerException ?? response.ErrorException;
             while (ex?.InnerException != null)
             {
                 ex = ex.InnerException;
@@ -38,9 +38,7 @@ namespace MiveRel.vCenterPlugin.Common.Utils
             {
                 return response.GetResult<ErrorModel>();
             }
-            #pragma warning disable CS0168
-            catch (Exception e) { }
-            #pragma warning restore CS0168
+            catch (Exception) { }
             return null;
         }
 
@@ -85,10 +83,10 @@ namespace MiveRel.vCenterPlugin.Common.Utils
 
             var description = response.Content?.Replace("\n", "")
                                                 .Replace("\r", "");
-            var statusCode = ((RestResponseBase)response).StatusCode;
-            string Message = ((RestResponseBase)response).ErrorMessage ?? $"REST error: HTTP StatusCode:{((RestResponseBase)response)?.StatusCode}', Description:'{description ?? "undefine"}'";
+            var statusCode = response.StatusCode;
+            string message = response.ErrorMessage ?? $"REST error: HTTP StatusCode:{response.StatusCode}', Description:'{description ?? "undefine"}'";
 
-            throw new RestApiException(statusCode, Message);
+            throw new RestApiException(statusCode, message);
         }
 
         #endregion
