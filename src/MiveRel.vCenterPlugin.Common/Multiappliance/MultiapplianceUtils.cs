@@ -31,23 +31,23 @@ namespace MiveRel.vCenterPlugin.Common.Multiappliance
         {
             public string filterMessage(string logMessage)
             {
-                int possitionOfAdminPassword = logMessage.IndexOf(SECURITY_TOKEN_PASS_KEEP_ALIVED);
-                if (possitionOfAdminPassword == -1)
+                int positionOfPassword = logMessage.IndexOf(SECURITY_TOKEN_PASS_KEEP_ALIVED);
+                if (positionOfPassword == -1)
                 {
                     return logMessage;
                 }
 
                 try
                 {
-                    int endOfLine = logMessage.IndexOf(System.Environment.NewLine, possitionOfAdminPassword + SECURITY_TOKEN_PASS_KEEP_ALIVED.Length - 1);
+                    int endOfLine = logMessage.IndexOf(System.Environment.NewLine, positionOfPassword + SECURITY_TOKEN_PASS_KEEP_ALIVED.Length - 1);
                     if (endOfLine == -1)
                     {
-                        endOfLine = logMessage.IndexOf(" ", possitionOfAdminPassword + SECURITY_TOKEN_PASS_KEEP_ALIVED.Length - 1);
+                        endOfLine = logMessage.IndexOf(" ", positionOfPassword + SECURITY_TOKEN_PASS_KEEP_ALIVED.Length - 1);
                     }
 
                     endOfLine = logMessage.Length;
 
-                    StringBuilder secretLog = new StringBuilder(logMessage.Substring(0, possitionOfAdminPassword + SECURITY_TOKEN_PASS_KEEP_ALIVED.Length));
+                    StringBuilder secretLog = new StringBuilder(logMessage.Substring(0, positionOfPassword + SECURITY_TOKEN_PASS_KEEP_ALIVED.Length));
                     secretLog.Append(LOG_MASK);
                     secretLog.Append(logMessage.Substring(endOfLine, logMessage.Length - endOfLine));
 
@@ -217,7 +217,7 @@ namespace MiveRel.vCenterPlugin.Common.Multiappliance
 
                 Log.Info("Generating cluster certificate using command: " + cmdNetworkConfig);
 
-                var ret = cmdNetworkConfig.ToString().ExecuteBashCommand(Log);
+                cmdNetworkConfig.ToString().ExecuteBashCommand(Log);
 
                 Log.Info("Successfully generated cluster certificate");
             }
@@ -254,7 +254,7 @@ namespace MiveRel.vCenterPlugin.Common.Multiappliance
                     .Append(" -d 1");
 
                 Log.Info($"Stopping 'keepalived'-service: {cmdNetworkConfig}");
-                var ret = cmdNetworkConfig.ToString().ExecuteBashCommand(Log);
+                cmdNetworkConfig.ToString().ExecuteBashCommand(Log);
 
                 Log.Info("Successfully stopped 'keepalived'-service");
             }
@@ -283,7 +283,7 @@ namespace MiveRel.vCenterPlugin.Common.Multiappliance
                 ValidateCommandArgument(clusterIp);
                 ValidateCommandArgument(netInterface);
 
-                if (router_id < 0 || router_id > (int)System.Byte.MaxValue)
+                if (router_id < 0 || router_id > System.Byte.MaxValue)
                 {
                     router_id = int.Parse(clusterIp.Split('.')[3]);
                 }
@@ -297,7 +297,7 @@ namespace MiveRel.vCenterPlugin.Common.Multiappliance
 
                 Log.Info($"Changing 'keepalived'-service options using command: {cmdNetworkConfig}");
 
-                var ret = cmdNetworkConfig.ToString().ExecuteBashCommand(Log, new LogSecurityFilter());
+                cmdNetworkConfig.ToString().ExecuteBashCommand(Log, new LogSecurityFilter());
 
                 Log.Info("Successfully changed 'keepalived'-service options");
             }
@@ -322,7 +322,7 @@ namespace MiveRel.vCenterPlugin.Common.Multiappliance
 
                 Log.Info($"Changing NGINX configuration for 'keepalived' service using command: {cmdNetworkConfig}");
 
-                var ret = cmdNetworkConfig.ToString().ExecuteBashCommand(Log, silentError);
+                cmdNetworkConfig.ToString().ExecuteBashCommand(Log, silentError);
 
                 Log.Info("Changed NGINX configuration for 'keepalived' service");
             }
@@ -358,7 +358,7 @@ namespace MiveRel.vCenterPlugin.Common.Multiappliance
 
                 Log.Info($"Removing NGINX configuration for 'keepalived'-service using command: {cmdNetworkConfig}");
 
-                var ret = cmdNetworkConfig.ToString().ExecuteBashCommand(Log);
+                cmdNetworkConfig.ToString().ExecuteBashCommand(Log);
 
                 Log.Info("Successfully removed NGINX configuration for 'keepalived'-service");
             }
@@ -465,7 +465,7 @@ namespace MiveRel.vCenterPlugin.Common.Multiappliance
                     Log.Info("Unbinding remote appliance '" + applianceIp + "'");
                     try
                     {
-                        await PluginRestClient.PostAsync(ApplianceUtils.REST.PluginApplianceEndpoint(applianceIp), "appliance/unbind",
+                        await PluginRestClient.PostAsync(ApplianceUtils.REST.PluginApplianceEndpoint(applianceIp), ApplianceUtils.REST.API_UNBIND,
                             PluginRestClient.PluginCertificateUsageType.UseConsoleWebCertificate
                             , token);
                     }
@@ -489,7 +489,7 @@ namespace MiveRel.vCenterPlugin.Common.Multiappliance
             Log.Info("Removing remote appliance '" + applianceIp + "'");
             try
             {
-                PluginRestClient.Post(ApplianceUtils.REST.PluginApplianceEndpoint(applianceIp), "appliance/unbind",
+                PluginRestClient.Post(ApplianceUtils.REST.PluginApplianceEndpoint(applianceIp), ApplianceUtils.REST.API_UNBIND,
                     PluginRestClient.PluginCertificateUsageType.UseConsoleWebCertificate);
 
                 Log.Info("Remote appliance '" + applianceIp + "' has been unbound");
