@@ -343,10 +343,10 @@ namespace MiveRel.vCenterPlugin.Common.Appliance
             Log.Info("Acquiring console web certificate thumbprint");
             try
             {
-                PemCertificate pfxCert = new PluginCertificateStore().GetHttpsCertificate() ?? throw new Exception("Failed to load certificate from system");
+                PemCertificate pemCert = new PluginCertificateStore().GetHttpsCertificate() ?? throw new Exception("Failed to load certificate from system");
                 try
                 {
-                    var result = pfxCert.Certificate.Thumbprint;
+                    var result = pemCert.Certificate.Thumbprint;
 
                     Log.Info("Successfully acquired console web certificate thumbprint: " + result);
                     return VCenterUtils.FormatThumbprint(result);
@@ -391,12 +391,10 @@ namespace MiveRel.vCenterPlugin.Common.Appliance
         {
             ApplianceNetworkInterface? adapterConfigFromScript = null;
 
-            const string MGMT_INTERFACE_CMD_SCRIPT = "get_mgmt_ip";
-
             Log.Info("++ Getting the management interface configuration");
             try
             {
-                if(!TryGetScriptOutputAsFlatProperties(MGMT_INTERFACE_CMD_SCRIPT, out var scriptProperties) || scriptProperties == null)
+                if(!TryGetScriptOutputAsFlatProperties(ApplianceScripts.GetManagementInterfaceConfiguration, out var scriptProperties) || scriptProperties == null)
                 {
                     Log.Warn("No valid configuration of management interface found.");
                     return null;
@@ -434,7 +432,7 @@ namespace MiveRel.vCenterPlugin.Common.Appliance
             catch(Exception e)
             {
                 Log.Warn($"Failed getting configuration of management interface using the script " +
-                    $"'{MGMT_INTERFACE_CMD_SCRIPT}'. Error ('{e.Message}')");
+                    $"'{ApplianceScripts.GetManagementInterfaceConfiguration}'. Error ('{e.Message}')");
                 Log.Debug(e.StackTrace ?? "");
             }
 
@@ -515,22 +513,22 @@ namespace MiveRel.vCenterPlugin.Common.Appliance
                 return false;
             }
 
-            var rr = JsonConvert.DeserializeObject<ScriptOutputResult>(outVal);
+            var scriptResult = JsonConvert.DeserializeObject<ScriptOutputResult>(outVal);
 
-            if (rr == null || rr.Status != ScriptExecutionStatus.Completed)
+            if (scriptResult == null || scriptResult.Status != ScriptExecutionStatus.Completed)
                 return false;
 
-            var rPropsArr = rr.Result; 
+            var resultItems = scriptResult.Result; 
 
-            if (rPropsArr == null)
+            if (resultItems == null)
                 return false;
 
             var retProperties = new Dictionary<string, object>();
-            foreach (var r in rPropsArr)
+            foreach (var item in resultItems)
             {
-                foreach (var rr2 in r.Children())
+                foreach (var child in item.Children())
                 {
-                    if (rr2 is JProperty pr)
+                    if (child is JProperty pr)
                     {
                         var key = pr.Name;
                         var val = pr.Value.ToObject<object>();
