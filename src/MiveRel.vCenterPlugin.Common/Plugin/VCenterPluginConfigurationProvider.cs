@@ -16,9 +16,9 @@ namespace MiveRel.vCenterPlugin.Common.Plugin
         private static readonly ILogger Log = PlatformLogManager.GetDefaultLogger("Plugin.Config");
         private IPersistStorage _db;
 
-        public VCenterPluginConfigurationProvider(IPersistStorage _storage)
+        public VCenterPluginConfigurationProvider(IPersistStorage storage)
         {
-            _db = _storage;
+            _db = storage;
         }
 
         public VCenterPluginConfiguration GetConfiguration()

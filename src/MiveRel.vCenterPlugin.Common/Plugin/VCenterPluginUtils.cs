@@ -114,8 +114,7 @@ namespace MiveRel.vCenterPlugin.Common.Plugin
         /// <returns>Plugin manifest url</returns>
         public static string GetPluginManifestUrlForAppliance(string pluginIp)
         {
-            string plugin_url = "https://" + pluginIp + PluginConstants.PLUGIN_MANIFEST_URL;
-            return plugin_url;
+            return "https://" + pluginIp + PluginConstants.PLUGIN_MANIFEST_URL;
         }
 
         /// <summary>
@@ -125,8 +124,7 @@ namespace MiveRel.vCenterPlugin.Common.Plugin
         /// <returns>Plugin manifest url</returns>
         public static string GetPluginManifestUrlForMultiAppliance(string pluginIp)
         {
-            string plugin_url = "https://" + pluginIp + PluginConstants.PLUGIN_MANIFEST_URL_MULTI_APPLIANCE;
-            return plugin_url;
+            return "https://" + pluginIp + PluginConstants.PLUGIN_MANIFEST_URL_MULTI_APPLIANCE;
         }
 
         /// <summary>
@@ -244,16 +242,16 @@ namespace MiveRel.vCenterPlugin.Common.Plugin
                 vCenterCreds.Authentication.User,
                 vCenterCreds.Authentication.Pwd);
 
-            var ifUtils = ApplianceUtils.GetApplianceManagementInterface();
+            var managementInterface = ApplianceUtils.GetApplianceManagementInterface();
 
-            if (ifUtils == null)
+            if (managementInterface == null)
             {
                 throw new Exception($"No configuration of management interface available");
             }
 
             var applianceInfo = new VCenterApplianceInfo
             {
-                Ip = ipAddress ?? ifUtils.Ip.ToString(),
+                Ip = ipAddress ?? managementInterface.Ip.ToString(),
                 CertThumbprint = ApplianceUtils.GetApplianceWebConsoleCertificateThumbprint(),
                 Name = ApplianceUtils.GetApplianceName()
             };
@@ -354,14 +352,14 @@ namespace MiveRel.vCenterPlugin.Common.Plugin
             var extUtils = new VCenterExtensionUtils(session);
 
             Log.Info("Checking if plugin is registered");
-            var registredPlugin = extUtils.FindRegisteredPlugin(pluginSettings.Id);
-            if (registredPlugin == null)
+            var registeredPlugin = extUtils.FindRegisteredPlugin(pluginSettings.Id);
+            if (registeredPlugin == null)
             {
                 Log.Error("No MiveRel plugin registered on vCenter. The new appliance can not be added");
                 throw new VCenterException(ErrorCodeEnum.NoPlugin, $"Plugin with id '{pluginSettings.Id}' does not exist.");
             }
             Log.Info("Checking if multi-appliance supported");
-            if (!registredPlugin.IsMultiApplianceSupport || !registredPlugin.IsMultiApplianceMode)
+            if (!registeredPlugin.IsMultiApplianceSupport || !registeredPlugin.IsMultiApplianceMode)
             {
                 Log.Error("Current plugin does not support multi appliance mode. The new appliance can not be added");
                 throw new VCenterException(ErrorCodeEnum.OperationNotSupported, $"Installed plugin does not support multi appliance mode.");
@@ -710,14 +708,14 @@ namespace MiveRel.vCenterPlugin.Common.Plugin
                 }
 
                 Log.Info($"Detecting the master appliance ...");
-                var masterApplainceInfo = MultiapplianceUtils.TryGetClusterApplianceInfo(registeredInfo.PluginIp);
-                if (masterApplainceInfo != null)
+                var masterApplianceInfo = MultiapplianceUtils.TryGetClusterApplianceInfo(registeredInfo.PluginIp);
+                if (masterApplianceInfo != null)
                 {
-                    Log.Info($"Master appliance is [uid:'{masterApplainceInfo?.Uid}', name:'{masterApplainceInfo?.Name}']");
+                    Log.Info($"Master appliance is [uid:'{masterApplianceInfo?.Uid}', name:'{masterApplianceInfo?.Name}']");
 
                     // Detect master appliance
                     masterAppliance = remoteAppliances.FirstOrDefault(t =>
-                        t.Uid == masterApplainceInfo?.Uid);
+                        t.Uid == masterApplianceInfo?.Uid);
 
                     if (masterAppliance != null)
                     {
@@ -740,7 +738,7 @@ namespace MiveRel.vCenterPlugin.Common.Plugin
                     // vCenter plugin registered data is invalid 
                     else
                     {
-                        masterApplainceInfo = null;
+                        masterApplianceInfo = null;
                     }
                 }
                 else
@@ -840,10 +838,10 @@ namespace MiveRel.vCenterPlugin.Common.Plugin
                 else
                 {
                     Log.Info($"Plugin IP became available!");
-                    var masterApplainceInfo = MultiapplianceUtils.TryGetClusterApplianceInfo(registeredInfo.PluginIp);
-                    if (masterApplainceInfo != null)
+                    var masterApplianceInfo = MultiapplianceUtils.TryGetClusterApplianceInfo(registeredInfo.PluginIp);
+                    if (masterApplianceInfo != null)
                     {
-                        Log.Warn($"+++ Plugin IP is available from the new master appliance '{masterApplainceInfo.Name}'");
+                        Log.Warn($"+++ Plugin IP is available from the new master appliance '{masterApplianceInfo.Name}'");
                     }
                 }                
             }
@@ -860,15 +858,15 @@ namespace MiveRel.vCenterPlugin.Common.Plugin
 
             try
             {
-                var cfgController = new VCenterPluginConfigurationProvider(storage);
-                var cfgInfo = cfgController.GetConfiguration();
+                var configProvider = new VCenterPluginConfigurationProvider(storage);
+                var cfgInfo = configProvider.GetConfiguration();
                 if (cfgInfo == null)
                 {
                     Log?.Warn("Current Appliance is not installed as plugin in any of vCenters.");
                     return;
                 }
 
-                if (!cfgController.RemoveConfiguration())
+                if (!configProvider.RemoveConfiguration())
                 {
                     Log?.Warn("[UnInstall] Failed to remove plugin setup data from DB.");
                 }
