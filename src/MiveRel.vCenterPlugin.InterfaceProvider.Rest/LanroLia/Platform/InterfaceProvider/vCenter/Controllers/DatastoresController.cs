@@ -70,7 +70,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.Controllers
         [HttpPost]
         [Route("createNfs")]
         [ProducesResponseType(typeof(TaskModel), (int)HttpStatusCode.Accepted)]
-        public virtual IActionResult CreateVmfsDatastore([FromBody] NfsDatastoreCreateConfig dsSpec)
+        public virtual IActionResult CreateNfsDatastore([FromBody] NfsDatastoreCreateConfig dsSpec)
         {
             var authInfo = GetVCenterAuthInfo();
 
