@@ -79,7 +79,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter
                 var ext = extensionUtils.UpdateExtension(new VCenterExtensionDeploySettings()
                 {
                     Id = ApplicationInfoService.ApplicationUID,
-                    Version = "1.8.266.277"
+                    Version = MiveRel.ProductBuildInfo.AssemblyVersion
                 });
 
                 string currentThumbprint = VCenterPluginUtils.GetPluginCertificateThumbprint(false);

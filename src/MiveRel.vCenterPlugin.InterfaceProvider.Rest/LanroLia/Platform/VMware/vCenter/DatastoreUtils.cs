@@ -404,7 +404,7 @@ namespace LanroLia.Platform.VMware.vCenter
                               $"[{string.Join(',',hbaList.Select(t=>t.IScsiName).ToImmutableList())}]");
 
                     var onlineHbaList = hbaList
-                        .Where(adpt => adpt.IsSoftwareBased && adpt.Status == "online");
+                        .Where(adpt => adpt.IsSoftwareBased && adpt.Status == HBAStatus.Online);
                     if (onlineHbaList == null || !onlineHbaList.Any())
                     {
                         Log.Error($"No available iSCSI (software based and on-line) adapters found " +

@@ -23,7 +23,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.Components
             _taskService = Platform?.Services.GetService<ITaskService>();
             _pluginService = Platform?.Services.GetService<IPluginsService>();
 
-            _pluginUid = _pluginService?.LookupPlugin("5FBE7941-A530-46B6-A39E-E9FA37FB5483");
+            _pluginUid = _pluginService?.LookupPlugin(VCenterInterfaceProvider.ProviderUid);
         }
 
     }
