@@ -67,10 +67,9 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter
             };
 
             /// Store settings object for later use
-            InterfaceProviderRestSettings result = settings;
-            Singleton<SharedDataProvider>.Instance.Settings = result;
+            Singleton<SharedDataProvider>.Instance.Settings = settings;
 
-            return result;
+            return settings;
         }
 
         internal class Settings

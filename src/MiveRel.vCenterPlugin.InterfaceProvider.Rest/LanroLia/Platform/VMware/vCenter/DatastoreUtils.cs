@@ -179,7 +179,7 @@ namespace LanroLia.Platform.VMware.vCenter
                             throw new Exception($"No access to ESXi '{host}' host's storage system");
                         }
                         
-                        if ((int)(rescanConfig.RescanType & EDatastoreRescanType.AllHBA) != 0)
+                        if ((rescanConfig.RescanType & EDatastoreRescanType.AllHBA) != 0)
                         {
                             try
                             {
@@ -196,7 +196,7 @@ namespace LanroLia.Platform.VMware.vCenter
                                                     $"Error ('{ex.Message}')");
                             }
                         }
-                        if (!(((int)(rescanConfig.RescanType & EDatastoreRescanType.VMFS))==0))
+                        if (!((rescanConfig.RescanType & EDatastoreRescanType.VMFS)==0))
                         {
                             try
                             {
