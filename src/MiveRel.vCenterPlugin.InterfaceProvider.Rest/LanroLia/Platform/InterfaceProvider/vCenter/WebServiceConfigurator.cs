@@ -36,7 +36,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter
     internal class WebServiceConfigurator : WebServiceStarter
     {
         private readonly bool IsStubMode;
-        private readonly bool IsProxyEmbeded;
+        private readonly bool IsProxyEmbedded;
         private const string StubDataFolder = "plugin-rest-stub-responses";
 
         public WebServiceConfigurator(IConfiguration configuration)
@@ -46,7 +46,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter
             _settings = SharedDataProvider.Instance.Settings;
 
             IsStubMode = _platform.IsStubMode;
-            IsProxyEmbeded = _platform.Parameters.Exists("use_proxy");
+            IsProxyEmbedded = _platform.Parameters.Exists("use_proxy");
         }
 
         public override void Configure(IApplicationBuilder app, IWebHostEnvironment env, ILoggerFactory loggerFactory, IServiceProvider service)
@@ -56,11 +56,11 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter
             try
             {
                 _logger?.Warn("Update plugin version in vCenter... ");
-                VCenterConfigurationProvider _configProvider = new (_platform);
+                VCenterConfigurationProvider configProvider = new (_platform);
 
                 _logger.Info("Reading plugin vCenter configuration from local store");
 
-                var config = _configProvider.GetConfiguration();
+                var config = configProvider.GetConfiguration();
 
                 if (!config.IsConfigured)
                 {
