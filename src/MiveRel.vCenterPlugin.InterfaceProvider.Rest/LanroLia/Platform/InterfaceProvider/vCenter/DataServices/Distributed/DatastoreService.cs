@@ -17,7 +17,7 @@ using LanroLia.Common.Log;
 using LanroLia.Common.Command;
 using vDataItem = LanroLia.Common.Data.Model.ModelObject;
 using vDataService = LanroLia.Common.InterfaceProvider.Rest.DataServices.DistributedDataService<MiveRel.vCenterPlugin.InterfaceProvider.Rest.Models.Datastore>;
-using vDataController = MiveRel.vCenterPlugin.InterfaceProvider.Rest.Models;
+using vDataModels = MiveRel.vCenterPlugin.InterfaceProvider.Rest.Models;
 using VMware.Vim;
 using System.Collections.Immutable;
 using LanroLia.Common.Progress;
@@ -185,7 +185,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
 
         #region IDatastoreService implementation
 
-        public vDataController.Datastore? FindDatastoreByVirtualDevice(DtoPluginApiSessionInfo session, vDataController.VirtualDeviceModel deviceInfo)
+        public vDataModels.Datastore? FindDatastoreByVirtualDevice(DtoPluginApiSessionInfo session, vDataModels.VirtualDeviceModel deviceInfo)
         {
             Log?.Info("+++ Lookup datastore");
 
@@ -215,7 +215,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
 
             return null;
         }
-        public TaskModel RescanDatacenter(DtoPluginApiSessionInfo session, vDataController.DatastoreRescanConfig rescanConfig)
+        public TaskModel RescanDatacenter(DtoPluginApiSessionInfo session, vDataModels.DatastoreRescanConfig rescanConfig)
         {
             Log?.Info("+++ Rescan datacenter");
 
@@ -276,7 +276,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
             return _coreMapper.Map<TaskModel>(task.GetDto());
         }
 
-        public TaskModel CreateDatastore(DtoPluginApiSessionInfo session, vDataController.NfsDatastoreCreateConfig dsConfig)
+        public TaskModel CreateDatastore(DtoPluginApiSessionInfo session, vDataModels.NfsDatastoreCreateConfig dsConfig)
         {
             var task = _taskService.ExecuteTask(
                 (executionContext) =>
@@ -284,7 +284,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
                     Task.Delay(500).Wait();
 
                     var monitor = new CommandProgressMonitor("Create NFS datastore", executionContext);
-                    vDataController.Datastore? dstoreModel = null;
+                    vDataModels.Datastore? dstoreModel = null;
 
                     VCenterApiSession? vims = null;
                     try
@@ -296,7 +296,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
                         var dstore = new DatastoreUtils(vims).CreateNFSDatastore(
                             dsConfig.VolumeName,
                             dsConfig.LocalPath,
-                            dsConfig.AccessMode == vDataController.ENfsDatastoreAccessMode.ReadWrite
+                            dsConfig.AccessMode == vDataModels.ENfsDatastoreAccessMode.ReadWrite
                                 ? "readWrite"
                                 : "readOnly",
                             dsConfig.ShareInfo,
@@ -322,7 +322,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
             return _coreMapper.Map<TaskModel>(task.GetDto());
         }
 
-        public TaskModel CreateDatastore(DtoPluginApiSessionInfo session, vDataController.VmfsDatastoreCreateConfig dsConfig)
+        public TaskModel CreateDatastore(DtoPluginApiSessionInfo session, vDataModels.VmfsDatastoreCreateConfig dsConfig)
         {
             Log?.Info("+++ Create datastore");
 
@@ -335,7 +335,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
 
                     var monitor = new CommandProgressMonitor("Create VMFS datastore", executionContext);
 
-                    vDataController.Datastore? model = null;
+                    vDataModels.Datastore? model = null;
 
                     VCenterApiSession? vims = null;
                     try
@@ -391,9 +391,9 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
 
         }
 
-        protected vDataController.Datastore ToDatastoreModel(global::VMware.Vim.Datastore ds, string? miverelSerial)
+        protected vDataModels.Datastore ToDatastoreModel(global::VMware.Vim.Datastore ds, string? miverelSerial)
         {
-            var dataStore = new vDataController.Datastore
+            var dataStore = new vDataModels.Datastore
             {
                 MiverelDevice = miverelSerial
             };
@@ -405,7 +405,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
                     dataStore.VCenterName = ds.Name;
                     dataStore.HostsMount = ds.Host?
                         .Where(hs => hs.MountInfo.Mounted == true)
-                        .Select((DatastoreHostMount dsh) => new vDataController.HostMountInfo()
+                        .Select((DatastoreHostMount dsh) => new vDataModels.HostMountInfo()
                         {
                             Mounted = dsh.MountInfo.Mounted,
                             Path = dsh.MountInfo.Path,
