@@ -118,15 +118,15 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.Controllers
         {
 			LogRouteStartWithUserData(clusterCreds);
 
-			var info_ = Service.ValidateConnection(clusterCreds);
+			var info = Service.ValidateConnection(clusterCreds);
 
-			LogRouteEnd(info_);
+			LogRouteEnd(info);
 
-			return Ok(info_);
+			return Ok(info);
         }
 
         [HttpPost, Route("state"), ProducesResponseType(typeof(ErrorModel), 500)]
-        public virtual IActionResult SaveWizardSate([FromBody, Required] object state)
+        public virtual IActionResult SaveWizardState([FromBody, Required] object state)
         {
             Service.SaveState(state);
 
@@ -134,7 +134,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.Controllers
         }
 
         [HttpGet, Route("state"), ProducesResponseType(typeof(ErrorModel), 500), ProducesResponseType(typeof(object), 200)]
-        public virtual IActionResult GetWizardSate()
+        public virtual IActionResult GetWizardState()
         {
             var state = Service.GetState();
 
@@ -156,13 +156,13 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.Controllers
         {
 			LogRouteStartWithUserData(clusterCreds);
 
-			var info_ = Service.CheckInstalledPlugin(clusterCreds);
+			var info = Service.CheckInstalledPlugin(clusterCreds);
 
-			LogRouteEnd(info_);
+			LogRouteEnd(info);
 
-			if (info_ != null)
+			if (info != null)
             {
-                return Ok(info_);
+                return Ok(info);
             }
             else
             {
