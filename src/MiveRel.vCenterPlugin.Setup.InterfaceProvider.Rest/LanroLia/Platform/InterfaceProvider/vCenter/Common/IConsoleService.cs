@@ -28,7 +28,7 @@ internal interface IConsoleService
     /// Renew token
     /// </summary>
     /// <param name="refreshJwt">Refresh Token</param>
-    /// <param name="timelife">Lifetime of the token</param>
+    /// <param name="lifetime">Lifetime of the token</param>
     /// <returns>New Access Token</returns>
-    AuthTokens RenewToken(string refreshJwt, int timelife);
+    AuthTokens RenewToken(string refreshJwt, int lifetime);
 }

@@ -196,7 +196,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
             pluginRegistrationInfo.PluginInfo = vCenterPlugInfo.Description + " v." + vCenterPlugInfo.Version;
 
 
-            // Mmodify response 
+            // Modify response 
             var regPluginVer = Version.Parse(pluginRegistrationInfo.Version);
             var currentPluginVer = Version.Parse(pluginRegistrationInfo.PluginBuildInfo.Version);
             if (currentPluginVer > regPluginVer)
@@ -209,8 +209,8 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
                 pluginRegistrationInfo.InstalledOnVCenter = curApplianceCfg.GUID != vCenterGUID ? curApplianceCfg.Host : vCenterCreds.Ip;
             }
 
-            var apllianceUid = ApplianceUtils.GetApplianceUid();
-            if (apllianceUid == null)
+            var applianceUid = ApplianceUtils.GetApplianceUid();
+            if (applianceUid == null)
             {
                 Log.Error("Failed getting current VSA appliance UID!");
                 Log.Warn("*** Check if VSA console service is configured properly (running and accessible) on current appliance ***");
@@ -219,8 +219,8 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
             {
                 var applianceName = ApplianceUtils.GetApplianceName();
                 Log.Info($"Check if vCenter '{vCenterCreds.Ip}' has information about current appliance " +
-                                   $"'{apllianceUid}/{applianceName ?? "unknown" }' as an installed plugin|appliance");
-                var applianceInfo = vCenterPlugInfo.Appliances.FirstOrDefault(apl => apl.Uid == apllianceUid && (apl.Name ?? "") == (applianceName ?? ""));
+                                   $"'{applianceUid}/{applianceName ?? "unknown" }' as an installed plugin|appliance");
+                var applianceInfo = vCenterPlugInfo.Appliances.FirstOrDefault(apl => apl.Uid == applianceUid && (apl.Name ?? "") == (applianceName ?? ""));
                 if (applianceInfo != null)
                 {
                     if (!curApplianceCfg.IsConfigured)
@@ -228,9 +228,9 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
                         pluginRegistrationInfo.InstalledOnVCenter = vCenterCreds.Ip;
                     }
                     Log.Warn($"!! vCenter '{vCenterCreds.Ip} has registered appliance " +
-                                   $"'{apllianceUid}/{applianceName ?? "unknown"}'");
+                                   $"'{applianceUid}/{applianceName ?? "unknown"}'");
                     Log.Warn($"!! Be sure that you are not using two different VSA appliances with the same UID " +
-                                   $"'{apllianceUid}' and name '{applianceName}' within one plugin");
+                                   $"'{applianceUid}' and name '{applianceName}' within one plugin");
                 }
             }
 
@@ -661,7 +661,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
             var asyncTask = _taskService.ExecuteTask(
                 executionContext =>
                 {
-                    Task.Delay(500).Wait(); // See instaldPlugin
+                    Task.Delay(500).Wait(); // See InstallPlugin
 
                     var persistStorage = _platform.Services.GetService<IPersistService>()?.Storage;
 
