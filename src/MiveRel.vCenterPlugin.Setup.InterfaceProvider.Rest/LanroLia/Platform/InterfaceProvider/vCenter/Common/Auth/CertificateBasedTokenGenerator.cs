@@ -33,8 +33,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.Common.Auth
                 LifeTimeInMinutes = tokenAliveMin,
                 AuthenticationMethod = "Miverel"
             };
-            var token = tokenManager.CreateToken(tokenClaims);
-            return token;
+            return tokenManager.CreateToken(tokenClaims);
         }
     }
 }

@@ -55,20 +55,17 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.Common.Auth
 
         public ConsoleUser GetUser(in string consoleJwt)
         {
-            var user = _consoleService.WhoAmI(consoleJwt);
-            return user;
+            return _consoleService.WhoAmI(consoleJwt);
         }
 
         public AuthTokens RenewToken(in string refreshJwt)
         {
-            AuthTokens authTokens = _consoleService.RenewToken(refreshJwt, 0);
-            return authTokens;
+            return _consoleService.RenewToken(refreshJwt, 0);
         }
 
         public AuthTokens Login(in string consoleJwt, in string user)
         {
-            AuthTokens authTokens = _consoleService.LoginByToken(consoleJwt, user);
-            return authTokens;
+            return _consoleService.LoginByToken(consoleJwt, user);
         }
 
         ConsoleUser IUserService.GetUser(in string consoleJwt)

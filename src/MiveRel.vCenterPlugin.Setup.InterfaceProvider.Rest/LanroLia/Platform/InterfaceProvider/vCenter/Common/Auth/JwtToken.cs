@@ -74,10 +74,8 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.Common.Auth
         private JwtSecurityToken GenerateJwtTokenInternal(Claim[] claims, double jwtLifetimeMinutes,
             SigningCredentials signingCredentials)
         {
-            var token = new JwtSecurityToken(this.Issuer, this.Audience, claims, DateTime.UtcNow,
+            return new JwtSecurityToken(this.Issuer, this.Audience, claims, DateTime.UtcNow,
                 DateTime.UtcNow.AddMinutes(jwtLifetimeMinutes), signingCredentials);
-
-            return token;
         }
     }
 }

@@ -45,7 +45,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.Common.Auth
             string userRole = token.Claims.FirstOrDefault(p => p.Type == AuthClaims.JwtSWRoleClaimName)?.Value;
             string userHost = token.Claims.FirstOrDefault(p => p.Type == AuthClaims.JwtSWUserHostClaimName)?.Value;
             double lifeTime = (token.ValidTo - token.ValidFrom).TotalMinutes;
-            var tokenClaims = new TokenClaims
+            return new TokenClaims
             {
                 Username = userName,
                 Issuer = issuer,
@@ -56,7 +56,6 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.Common.Auth
                 UserRole = userRole,
                 UserHost = userHost
             };
-            return tokenClaims;
         }
     }
 

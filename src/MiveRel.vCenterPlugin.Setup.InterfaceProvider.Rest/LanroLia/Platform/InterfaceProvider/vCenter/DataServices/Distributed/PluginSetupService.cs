@@ -610,8 +610,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
                 "DeployPlugin", "Deploy vCenter plugin", true);
 
             asyncTask.UpdateTimeRemained("~30 sec");
-            var taskModel = _coreMapper.Map<TaskModel>(asyncTask.GetDto());
-            return taskModel;
+            return _coreMapper.Map<TaskModel>(asyncTask.GetDto());
         }
 
         public TaskModel UpgradePlugin(PluginUpgradeSettings upgradeSettings)
@@ -652,8 +651,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
                 nameof(UpgradePlugin), "Upgrade vCenter plugin", true);
 
             asyncTask.UpdateTimeRemained("~30 sec");
-            var taskModel = _coreMapper.Map<TaskModel>(asyncTask.GetDto());
-            return taskModel;
+            return _coreMapper.Map<TaskModel>(asyncTask.GetDto());
         }
 
         public TaskModel UnInstallPlugin(PluginRemoveSettings removeSettings)
@@ -756,8 +754,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
                 "RemovePlugin", "Uninstall vCenter plugin", true);
 
             asyncTask.UpdateTimeRemained("~30 sec");
-            var taskModel = _coreMapper.Map<TaskModel>(asyncTask.GetDto());
-            return taskModel;
+            return _coreMapper.Map<TaskModel>(asyncTask.GetDto());
         }
 
         public VCenterValidationInfo ValidateConnection(VCenterCredentials creds)
@@ -811,8 +808,7 @@ namespace LanroLia.Platform.InterfaceProvider.vCenter.DataServices.Distributed
 
         public static string GetApplianceEndpoint()
         {
-            var apiEndpoint = ApplianceUtils.GetExternalApplianceEndpoint();
-            return apiEndpoint;
+            return ApplianceUtils.GetExternalApplianceEndpoint();
         }
      
         private void ValidateLicenseVCenterFlag()
