@@ -80,15 +80,15 @@ namespace LanroLia.Platform.VMware.vCenter
                         session.Dispose();
                     }
                     
-                    var hashRestValue = VCenterUtils.GetRestSession(vCenterCreds.Ip, vCenterCreds.Login, 
+                    var restSessionId = VCenterUtils.GetRestSession(vCenterCreds.Ip, vCenterCreds.Login, 
                         vCenterCreds.Password);
                     
-                    if (string.IsNullOrEmpty(hashRestValue))
+                    if (string.IsNullOrEmpty(restSessionId))
                     {
                         throw new Exception();
                     }
                     
-                    return hashRestValue;
+                    return restSessionId;
                 }
                 catch (VCenterException)
                 {
@@ -519,7 +519,7 @@ namespace LanroLia.Platform.VMware.vCenter
                     PluginIP = ApplianceService.GetManagementInterface(),
                     PluginThumbprint = VCenterUtils.FormatThumbprint(pluginInfo.Thumbprint),
                     PluginVersion = pluginInfo.Version,
-                    VCenterVersion = vCenterVersionText != null ? vCenterVersionText : "6.7",
+                    VCenterVersion = vCenterVersionText != null ? vCenterVersionText : VCENTER_DEFAULT_VER,
                     VsaVersion = ApplianceService.GetApplianceServiceVersion()
                 }, storage);
                 if (!result)
@@ -987,7 +987,7 @@ namespace LanroLia.Platform.VMware.vCenter
                     PluginIP = ApplianceService.GetManagementInterface(),
                     PluginThumbprint = VCenterUtils.FormatThumbprint(pluginInfo.Thumbprint),
                     PluginVersion = pluginInfo.Version,
-                    VCenterVersion = vCenterVersionText != null ? vCenterVersionText : "6.7",
+                    VCenterVersion = vCenterVersionText != null ? vCenterVersionText : VCENTER_DEFAULT_VER,
                     VsaVersion = ApplianceService.GetApplianceServiceVersion()
                 }, storage);
                 if (!result)

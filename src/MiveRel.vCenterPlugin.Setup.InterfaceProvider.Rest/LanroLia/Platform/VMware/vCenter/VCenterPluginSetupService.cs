@@ -98,10 +98,10 @@ public static class VCenterPluginSetupService
             rv.VsaConsoleUrl = VCenterPluginUtils.GetVsaWebConsoleUrl(applianceEndpoint);
             IOperationProgress p = progress?.StartOperation("Preparing", "Preparing for plugin installation", 15).Report(50);
 
-            const string script2 =
+            const string commandString =
                 @"/ opt / MiveRel.vCenterPlugin / scripts / setup / 6.7 / prebuilt / extension - registration.sh -action registerPlugin -remote -url https://172.16.6.10/sdk -username administrator@vsphere.local -password <password> -key com.miverel.san_nas.client -version 1.0.0.2223 -pluginUrl https://172.16.6.12:8643//plugin.json -serverThumbprint 67:35:FA:E7:CF:F0:B8:77:5C:B2:D8:cd:79:7E:2D:5C:85:C5:95:10 -c 'MiveRel Software Inc.' -n 'MiveRel Plugin' -s 'MiveRel Client Plugin' -vct FD:17:01:EC:C2:96:F8:89:D4:05:5B:53:F6:E7:36:9C:7E:D0:14:9A";
 
-            Log?.Info("[Install][Prepare] Script execution string: " + RegexHelper.MaskCommandLineField(script2, "password", "***"));
+            Log?.Info("[Install][Prepare] Script execution string: " + RegexHelper.MaskCommandLineField(commandString, "password", "***"));
             p?.Completed();
 
             p = progress?.StartOperation("Started", "Installing plugin ...", 80).Report(20);
@@ -130,11 +130,11 @@ public static class VCenterPluginSetupService
             
             progress?.Completed("Installation finished");
 
-            var rv1 = new DtoPluginDeployResult();
-            rv1.PluginUrl = VCenterUtils.BuildPluginUrlWithinVCenter("6.7.0.12", vCenterCreds.Ip, pluginInfo.Id);
-            rv1.ApplianceDocumentationUrl = ProductExternalLinks.DocumentationUrl;
-            rv1.VsaConsoleUrl = VCenterPluginUtils.GetVsaWebConsoleUrl(applianceEndpoint);
-            return rv1;
+            var deployResult = new DtoPluginDeployResult();
+            deployResult.PluginUrl = VCenterUtils.BuildPluginUrlWithinVCenter("6.7.0.12", vCenterCreds.Ip, pluginInfo.Id);
+            deployResult.ApplianceDocumentationUrl = ProductExternalLinks.DocumentationUrl;
+            deployResult.VsaConsoleUrl = VCenterPluginUtils.GetVsaWebConsoleUrl(applianceEndpoint);
+            return deployResult;
         }
         catch (Exception ex)
         {
